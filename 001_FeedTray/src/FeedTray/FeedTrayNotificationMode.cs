@@ -1,0 +1,10 @@
+namespace FeedTray
+{
+	public enum FeedTrayNotificationMode
+	{
+		None,
+		Flash,
+		Popup,
+		Ticker
+	}
+}

@@ -1,0 +1,243 @@
+using System;
+using Calritia.RSS;
+using System.Drawing;
+using System.Windows.Forms;
+using System.Diagnostics;
+using System.ComponentModel;
+
+namespace Calritia.RSS.Controls
+{
+    class MonthlyAdvert
+    {
+        /// <summary>
+        /// A single shared advert feed. The static constructor starts its download the first time
+        /// MonthlyAdvert is used.
+        /// </summary>
+        private static INewsFeed ADVERT = new NewsFeed("http://www.vendor.example/MonthlyAdvert.php", "sales@vendor.example");
+
+        /// <summary>
+        /// Raised with a null sender and null args, possibly on a non-UI thread, which is why the
+        /// menu items marshal their updates through Owner.Invoke.
+        /// </summary>
+        public static event EventHandler Retrieved;
+
+        static MonthlyAdvert() 
+        {
+            ADVERT.ObjectRetrieved += new EventHandler(ADVERT_ObjectRetrieved);
+            ADVERT.Retrieve();
+       }
+
+        private static void ADVERT_ObjectRetrieved(object sender, EventArgs e)
+        {
+            if (Retrieved != null)
+                Retrieved(null, null);
+        }
+
+        
+
+        public static INewsArticle FixedAdvert
+        {
+            get 
+            {
+                // A placeholder dictionary is never empty, so before retrieval this goes on to
+                // check the placeholder's category.
+                if (ADVERT.Articles.Count == 0)
+                    return null;
+                foreach (INewsArticle article in ADVERT.Articles.Values)
+                    if (article.Category == "Fixed")
+                        return article;
+                return null;
+            }
+        }
+
+        public static INewsArticle RestrictedAdvert
+        {
+            get 
+            {
+                if (ADVERT.Articles.Count == 0)
+                    return null;
+                foreach (INewsArticle article in ADVERT.Articles.Values)
+                    if (article.Category != "Fixed")
+                        return article;
+                return null;
+            }
+        }
+
+        internal static WebStatus Status { get { return (ADVERT.Status); } }
+    }
+
+    public class FixedAdvertItem : ToolStripMenuItem, ISupportInitialize
+    {
+        public FixedAdvertItem()
+        {
+            Text = "Fixed";
+        }
+
+        private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
+        {
+            // If the feed has no article in the matching category, the property returns null and
+            // the lines below throw.
+            if (MonthlyAdvert.Status == WebStatus.Retrieved) 
+            {
+                SetMainText(MonthlyAdvert.FixedAdvert.Title);
+                SetToolTip(MonthlyAdvert.FixedAdvert.Author);
+                DropDownItems.Clear();
+                DropDownItems.Add(MonthlyAdvert.FixedAdvert.Description, null, new EventHandler(Ad_Click));
+                Tag = MonthlyAdvert.FixedAdvert;
+            }
+        }
+
+        private void Ad_Click(object sender, EventArgs e)
+        {
+            OpenLink(MonthlyAdvert.FixedAdvert.Link);
+        }
+
+        private static void OpenLink(string link)
+        {
+            Uri uri;
+            // Only absolute http or https links are opened, so a link from the feed cannot start
+            // other kinds of programs.
+            if (Uri.TryCreate(link, UriKind.Absolute, out uri) &&
+                (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                Process.Start(uri.AbsoluteUri);
+        }
+
+        public void BeginInit()
+        {
+        }
+
+        /// <summary>
+        /// The subscription happens here instead of in the constructor, so that design-time
+        /// instances never touch the shared advert feed.
+        /// </summary>
+        public void EndInit()
+        {
+            if (!DesignMode)
+            {
+                MonthlyAdvert.Retrieved += new EventHandler(MonthlyAdvert_Retrieved);
+                Paint += new PaintEventHandler(FixedAdvertItem_Paint);
+            }
+        }
+
+        private void FixedAdvertItem_Paint(object sender, PaintEventArgs e)
+        {
+            // The image is copied once, on the first paint after it becomes available, because no
+            // image event is subscribed.
+            if (Image == null && MonthlyAdvert.FixedAdvert != null)
+                if (MonthlyAdvert.FixedAdvert.Image != null)
+                    Image = MonthlyAdvert.FixedAdvert.Image;
+        }
+
+        public bool HasError 
+        {
+            get { return MonthlyAdvert.Status == WebStatus.Error; }
+        }
+
+        delegate void TextHandler(string text);
+
+        private void SetMainText(string text)
+        {
+            if (Owner != null && Owner.InvokeRequired)
+                Owner.Invoke(new TextHandler(SetMainText), text);
+            else if (Text != text)
+            {
+                Text = text;
+                // Once real advert text arrives, the font is reset to regular style.
+                Font = new Font(Font, FontStyle.Regular);
+            }
+        }
+
+        private void SetToolTip(string text)
+        {
+            if (Owner != null && Owner.InvokeRequired)
+                Owner.Invoke(new TextHandler(SetToolTip), text);
+            else if (ToolTipText != text)
+                ToolTipText = text;
+        }
+   }
+
+    public class RestrictedAdvertItem : ToolStripMenuItem, ISupportInitialize
+    {
+        public RestrictedAdvertItem()
+        {
+            Text = "Restricted";
+        }
+
+        /// <summary>
+        /// Same rules as FixedAdvertItem, but for the restricted advert.
+        /// </summary>
+        private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
+        {
+            if (MonthlyAdvert.Status == WebStatus.Retrieved) 
+            {
+                SetMainText(MonthlyAdvert.RestrictedAdvert.Title);
+                SetToolTip(MonthlyAdvert.RestrictedAdvert.Author);
+                DropDownItems.Clear();
+                DropDownItems.Add(MonthlyAdvert.RestrictedAdvert.Description, null, new EventHandler(Ad_Click));
+                Tag = MonthlyAdvert.RestrictedAdvert;
+            }
+        }
+
+        private void Ad_Click(object sender, EventArgs e)
+        {
+            OpenLink(MonthlyAdvert.RestrictedAdvert.Link);
+        }
+
+        private static void OpenLink(string link)
+        {
+            Uri uri;
+            if (Uri.TryCreate(link, UriKind.Absolute, out uri) &&
+                (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                Process.Start(uri.AbsoluteUri);
+        }
+
+        public void BeginInit()
+        {
+        }
+
+        /// <summary>
+        /// Subscribes only at run time; see FixedAdvertItem.EndInit.
+        /// </summary>
+        public void EndInit()
+        {
+            if (!DesignMode)
+            {
+                MonthlyAdvert.Retrieved += new EventHandler(MonthlyAdvert_Retrieved);
+                Paint += new PaintEventHandler(RestrictedAdvertItem_Paint);
+            }
+        }
+
+        private void RestrictedAdvertItem_Paint(object sender, PaintEventArgs e)
+        {
+            if (Image == null && MonthlyAdvert.RestrictedAdvert != null)
+                if (MonthlyAdvert.RestrictedAdvert.Image != null)
+                    Image = MonthlyAdvert.RestrictedAdvert.Image;
+        }
+
+        public bool HasError
+        {
+            get { return MonthlyAdvert.Status == WebStatus.Error; }
+        }
+
+        delegate void TextHandler(string text);
+
+        private void SetMainText(string text)
+        {
+            if (Owner != null && Owner.InvokeRequired)
+                Owner.Invoke(new TextHandler(SetMainText), text);
+            else if (Text != text)
+            {
+                Text = text;
+                Font = new Font(Font, FontStyle.Regular);
+            }
+        }
+
+        private void SetToolTip(string text)
+        {
+            if (Owner != null && Owner.InvokeRequired)
+                Owner.Invoke(new TextHandler(SetToolTip), text);
+            else if (ToolTipText != text)
+                ToolTipText = text;
+        }
+   }
+}
