@@ -86,14 +86,20 @@ namespace Calritia.RSS
             string root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string dirpath = Path.Combine(root, "Calritia");
             string filepath = Path.Combine(dirpath, s + ".version");
-            // Assumes the Calritia directory already exists. NewsFeeds.DocumentPath creates it.
+            // The first check can end before anything else has made the Calritia directory.
+            Directory.CreateDirectory(dirpath);
             File.WriteAllText(filepath, txt.Text);
 
             _version = new NewsFeed(new Uri("file://" + filepath),null);
 
+            // Version_Checked waits until the saved file has been read, so the version can be
+            // looked up as soon as it is raised.
+            _version.ObjectRetrieved += delegate
+            {
+                if (Version_Checked != null)
+                    Version_Checked(this, e);
+            };
             _version.Retrieve();
-            if (Version_Checked != null)
-                Version_Checked(this, e);
         }
     }
 

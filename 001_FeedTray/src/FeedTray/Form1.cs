@@ -352,7 +352,7 @@ namespace FeedTray
                 // The menu shows only for a real title with at least one article after an update.
                 // An exception leaves the previous visibility.
                 this.pmMenu.Visible = this.pmMenu.Text != "No Title" && this.pmMenu.WebStatus ==
-                    WEB_STATUS.Updated && this.pmMenu.NumberArticles > 0;
+                    WEB_STATUS.Retrieved && this.pmMenu.NumberArticles > 0;
             }
             catch (Exception)
             {
@@ -452,7 +452,7 @@ namespace FeedTray
                 return;
             }           
             RssMenu menu = (RssMenu)sender;
-            if (menu.WebStatus == WEB_STATUS.Updated)
+            if (menu.WebStatus == WEB_STATUS.Retrieved)
             {
                 // Only user or RSS registration results recompute the tooltip. Every other result
                 // is ignored.
@@ -679,7 +679,7 @@ namespace FeedTray
                         RssMenu menu = (RssMenu)item;
                         // Only updated feeds with unread articles and a non-empty title count
                         // towards the tooltip, the balloon and FlashNumber.
-                        bool bIsGoodMenu = menu.WebStatus == WEB_STATUS.Updated && 
+                        bool bIsGoodMenu = menu.WebStatus == WEB_STATUS.Retrieved && 
                             menu.NumberUnreadArticles > 0 && menu.Text != "";
                         if (bIsGoodMenu)
                         {

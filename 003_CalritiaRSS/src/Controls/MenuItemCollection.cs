@@ -60,7 +60,7 @@ namespace Calritia.RSS.Controls
             int count = 0;
             // The purchase entry is left out only when the feed is registered or the restriction
             // app is "FeedTray".
-            if ((_newsfeed.RegistrationStatus == REGISTRATION_STATUS.RS_REGISTERED || NewsFeeds.RESTRICTION_APP == "FeedTray"))
+            if ((_newsfeed.RegistrationStatus == REGISTRATION_STATUS.Registered || NewsFeeds.RESTRICTION_APP == "FeedTray"))
             { }
             else
             {
@@ -105,7 +105,7 @@ namespace Calritia.RSS.Controls
                     // still counts once.
                     count++;
                     //if not reg, only show 10 articles
-                    if (count >= 10 && _newsfeed.RegistrationStatus != REGISTRATION_STATUS.RS_REGISTERED && _newsfeed.WebStatus == WEB_STATUS.WS_SUCCESS && _newsfeed.URL.ToString() != "http://www.newsvendor.example/news.xml")
+                    if (count >= 10 && _newsfeed.RegistrationStatus != REGISTRATION_STATUS.Registered && _newsfeed.WebStatus == WEB_STATUS.Retrieved && _newsfeed.URL.ToString() != "http://www.newsvendor.example/news.xml")
                     {
                         ToolStripMenuItem item = new ToolStripMenuItem("Only 10 articles are displayed in the unlicensed version. Please click to purchase");
                         item.Click += new EventHandler(Purchase_Click);

@@ -13,7 +13,7 @@ namespace Calritia.RSS.Controls
         /// A single shared advert feed. The static constructor starts its download the first time
         /// MonthlyAdvert is used.
         /// </summary>
-        private static INewsFeed ADVERT = new NewsFeed("http://www.vendor.example/MonthlyAdvert.php", "sales@vendor.example");
+        private static INewsFeed ADVERT = new NewsFeed(new Uri("http://www.vendor.example/MonthlyAdvert.php"), null);
 
         /// <summary>
         /// Raised with a null sender and null args, possibly on a non-UI thread, which is why the
@@ -43,8 +43,8 @@ namespace Calritia.RSS.Controls
                 // check the placeholder's category.
                 if (ADVERT.Articles.Count == 0)
                     return null;
-                foreach (INewsArticle article in ADVERT.Articles.Values)
-                    if (article.Category == "Fixed")
+                foreach (INewsArticle article in ADVERT.Articles)
+                    if (article.Categories.Contains(new CATEGORY("default", "Fixed")))
                         return article;
                 return null;
             }
@@ -56,40 +56,56 @@ namespace Calritia.RSS.Controls
             {
                 if (ADVERT.Articles.Count == 0)
                     return null;
-                foreach (INewsArticle article in ADVERT.Articles.Values)
-                    if (article.Category != "Fixed")
+                foreach (INewsArticle article in ADVERT.Articles)
+                    if (!article.Categories.Contains(new CATEGORY("default", "Fixed")))
                         return article;
                 return null;
             }
         }
 
-        internal static WebStatus Status { get { return (ADVERT.Status); } }
+        internal static WEB_STATUS Status { get { return (ADVERT.Status); } }
     }
 
-    public class FixedAdvertItem : ToolStripMenuItem, ISupportInitialize
+    public class CalritiaAdvertMenuItem : ToolStripMenuItem, ISupportInitialize
     {
-        public FixedAdvertItem()
+        public CalritiaAdvertMenuItem()
         {
             Text = "Fixed";
+        }
+
+        private bool _isFixedItem = true;
+
+        /// <summary>
+        /// True to show the fixed advert, false to show the restricted one.
+        /// </summary>
+        public bool IsFixedItem
+        {
+            get { return _isFixedItem; }
+            set { _isFixedItem = value; }
+        }
+
+        private INewsArticle Advert
+        {
+            get { return _isFixedItem ? MonthlyAdvert.FixedAdvert : MonthlyAdvert.RestrictedAdvert; }
         }
 
         private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
         {
             // If the feed has no article in the matching category, the property returns null and
             // the lines below throw.
-            if (MonthlyAdvert.Status == WebStatus.Retrieved) 
+            if (MonthlyAdvert.Status == WEB_STATUS.Retrieved) 
             {
-                SetMainText(MonthlyAdvert.FixedAdvert.Title);
-                SetToolTip(MonthlyAdvert.FixedAdvert.Author);
+                SetMainText(Advert.Title);
+                SetToolTip(Advert.Author);
                 DropDownItems.Clear();
-                DropDownItems.Add(MonthlyAdvert.FixedAdvert.Description, null, new EventHandler(Ad_Click));
-                Tag = MonthlyAdvert.FixedAdvert;
+                DropDownItems.Add(Advert.Description, null, new EventHandler(Ad_Click));
+                Tag = Advert;
             }
         }
 
         private void Ad_Click(object sender, EventArgs e)
         {
-            OpenLink(MonthlyAdvert.FixedAdvert.Link);
+            OpenLink(Advert.Link);
         }
 
         private static void OpenLink(string link)
@@ -123,14 +139,14 @@ namespace Calritia.RSS.Controls
         {
             // The image is copied once, on the first paint after it becomes available, because no
             // image event is subscribed.
-            if (Image == null && MonthlyAdvert.FixedAdvert != null)
-                if (MonthlyAdvert.FixedAdvert.Image != null)
-                    Image = MonthlyAdvert.FixedAdvert.Image;
+            if (Image == null && Advert != null)
+                if (Advert.Image != null)
+                    Image = Advert.Image;
         }
 
         public bool HasError 
         {
-            get { return MonthlyAdvert.Status == WebStatus.Error; }
+            get { return MonthlyAdvert.Status == WEB_STATUS.Error; }
         }
 
         delegate void TextHandler(string text);
@@ -168,7 +184,7 @@ namespace Calritia.RSS.Controls
         /// </summary>
         private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
         {
-            if (MonthlyAdvert.Status == WebStatus.Retrieved) 
+            if (MonthlyAdvert.Status == WEB_STATUS.Retrieved) 
             {
                 SetMainText(MonthlyAdvert.RestrictedAdvert.Title);
                 SetToolTip(MonthlyAdvert.RestrictedAdvert.Author);
@@ -216,7 +232,7 @@ namespace Calritia.RSS.Controls
 
         public bool HasError
         {
-            get { return MonthlyAdvert.Status == WebStatus.Error; }
+            get { return MonthlyAdvert.Status == WEB_STATUS.Error; }
         }
 
         delegate void TextHandler(string text);

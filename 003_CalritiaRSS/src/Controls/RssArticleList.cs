@@ -307,7 +307,7 @@ namespace Calritia.RSS.Controls
             // Both the remote and the editable feed report through this handler. The cast assumes
             // every sender implements INewsFeed.
             INewsFeed ws = (INewsFeed)sender;
-            if (ws.WebStatus == WEB_STATUS.COMPLETE)
+            if (ws.WebStatus == WEB_STATUS.Retrieved)
             {
                 ListArticles();
             }
@@ -352,6 +352,7 @@ namespace Calritia.RSS.Controls
                         // "(?)" is a placeholder that the timer later replaces with the real
                         // count.
                         title += " (?)";
+                        LoadComments(ar);
                     }
                     this.Items.Add(title);
                 }
@@ -364,6 +365,23 @@ namespace Calritia.RSS.Controls
         }
 
         private delegate void CheckHandler();
+
+        /// <summary>
+        /// Starts loading the comments of an article that has none loaded yet; each arrival runs
+        /// the count pass again.
+        /// </summary>
+        private void LoadComments(INewsArticle article)
+        {
+            article.wfwCommentsChanged -= new EventHandler(article_wfwCommentsChanged);
+            article.wfwCommentsChanged += new EventHandler(article_wfwCommentsChanged);
+            if (article.wfwComments == null && article.wfwCommentRssURL != "")
+                article.RefreshWfwComments();
+        }
+
+        private void article_wfwCommentsChanged(object sender, EventArgs e)
+        {
+            BeginInvoke(new CheckHandler(delegate { _countTimer.Enabled = true; }));
+        }
 
         private void _countTimer_Tick(object sender, EventArgs e)
         {

@@ -26,7 +26,7 @@ namespace Calritia.RSS.Controls
         {
 
             // Feeds that did not load leave the ticker as it is, with no empty entry.
-            if (feed.WebStatus != Calritia.RSS.WEB_STATUS.WS_SUCCESS)
+            if (feed.WebStatus != Calritia.RSS.WEB_STATUS.Retrieved)
             {
                 return;
             }

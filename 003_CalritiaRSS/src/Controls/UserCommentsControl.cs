@@ -46,6 +46,10 @@ namespace Calritia.RSS.Controls {
 
                 if (_article != null) {
                     _article.wfwCommentsChanged += _article_wfwCommentsChanged;
+                    // Comments that nothing has loaded yet are loaded here; the event shows them.
+                    if (_article.wfwComments == null && _article.wfwCommentRssURL != "") {
+                        _article.RefreshWfwComments();
+                    }
                 }
 
                 // Rebuilds every time, even when the same article is assigned again.

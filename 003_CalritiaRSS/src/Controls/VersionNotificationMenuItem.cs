@@ -139,7 +139,7 @@ namespace Calritia.RSS.Controls
             }
             else
             {
-                if (_checker.WebStatus < WEB_STATUS.Complete)
+                if (_checker.WebStatus < WEB_STATUS.Retrieved)
                 {
                     SetText("Checking for new version");
                     SetImage(Properties.Resources.status_Retrieving);
