@@ -66,7 +66,7 @@ namespace Calritia.RSS
             // Only an active retrieval is skipped here. A finished object with status Retrieved or
             // Error starts a new request, which then fails at the URL setter only if a caller
             // changes the URL.
-            if (_status == WEB_STATUS.Retrieving) return; // already been called
+            if (_status == WEB_STATUS.Retrieving || _status == WEB_STATUS.Processing) return; // already been called
 
             SetStatus(WEB_STATUS.Retrieving);
 

@@ -76,7 +76,7 @@ namespace FeedTray.Tests
         }
 
         /// <summary>
-        /// Answers the next dialog of type T, once it is shown, with the given action.
+        /// Answers the next modal dialog of type T, once it is shown, with the given action.
         /// </summary>
         public static void Answer<T>(Action<T> answer) where T : Form
         {
@@ -85,7 +85,7 @@ namespace FeedTray.Tests
             timer.Tick += delegate
             {
                 foreach (Form form in Application.OpenForms)
-                    if (form is T && form.Visible)
+                    if (form is T && form.Modal && form.Visible)
                     {
                         timer.Dispose();
                         answer((T)form);

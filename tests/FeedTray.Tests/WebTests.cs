@@ -57,6 +57,32 @@ namespace FeedTray.Tests
         }
 
         [Fact]
+        public void RetrieveWhileAFeedIsBeingReadIsSkipped()
+        {
+            Ui.Run(delegate
+            {
+                INewsFeed feed = LibraryTests.Retrieved(new Uri("http://www.samples.example/science.xml"));
+                int retrieved = 0;
+                EventHandler again = delegate
+                {
+                    if (feed.WebStatus == WEB_STATUS.Processing)
+                        feed.Retrieve();
+                };
+                EventHandler done = delegate { retrieved++; };
+                feed.StatusChanged += again;
+                feed.ObjectRetrieved += done;
+                feed.Retrieve();
+                Ui.WaitFor(() => retrieved > 0);
+                Ui.Pump(300);
+                feed.StatusChanged -= again;
+                feed.ObjectRetrieved -= done;
+
+                Assert.Equal(1, retrieved);
+                Assert.Equal(11, feed.Articles.Count);
+            });
+        }
+
+        [Fact]
         public void CommentMadeOnAnArticleComesBackWithItsComments()
         {
             Ui.Run(delegate
@@ -66,8 +92,13 @@ namespace FeedTray.Tests
                 article.wfwCommentsChanged += delegate { arrived++; };
 
                 article.MakeWfwComment("Made in a test", "tester@samples.example");
-                article.RefreshWfwComments();
-                Ui.WaitFor(() => arrived > 0);
+                // Another test's load of these comments may still be under way, so this loads
+                // them again until the new comment is there.
+                Ui.WaitFor(delegate
+                {
+                    article.RefreshWfwComments();
+                    return arrived > 0 && article.wfwComments.Any(c => c.Description == "Made in a test");
+                });
 
                 Assert.Contains(article.wfwComments, c => c.Description == "Which rocket was it?");
                 COMMENT made = article.wfwComments.Last();

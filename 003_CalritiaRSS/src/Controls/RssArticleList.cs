@@ -415,9 +415,16 @@ namespace Calritia.RSS.Controls
                     // when wfwComments holds 3 entries.
                     title = title.Replace("(?)", "(" + comments.ToString() + ")");
                     // The item is replaced rather than edited, because ListBox does not redraw
-                    // when an item's text changes in place.
-                    Items.RemoveAt(i);
-                    Items.Insert(i, title);
+                    // when an item's text changes in place. Passes run again as comments arrive,
+                    // so only a changed item is replaced, and a selected one is selected again.
+                    if (title != Items[i].ToString())
+                    {
+                        bool selected = SelectedIndex == i;
+                        Items.RemoveAt(i);
+                        Items.Insert(i, title);
+                        if (selected)
+                            SelectedIndex = i;
+                    }
                     // DoEvents keeps the UI responsive between per-article reads. It can also
                     // re-enter ListArticles, which is why the loop runs inside the try.
                     Application.DoEvents();

@@ -20,6 +20,7 @@ namespace Calritia.RSS.Controls
         private bool _showUnreadCountInTitle = false;
         private INewsFeed _newsfeed;
         private MenuItemCollection _articles;
+        private WEB_STATUS _webStatus = WEB_STATUS.NotRetrieved;
         /// <summary>
         /// Feed events arrive on download threads; the items are changed on the thread that made
         /// the menu.
@@ -92,7 +93,10 @@ namespace Calritia.RSS.Controls
             set
             {
                 if (value != _url)
+                {
                     _newsfeed = null;
+                    _webStatus = WEB_STATUS.NotRetrieved;
+                }
                 _url = value;
             }
         }
@@ -112,15 +116,19 @@ namespace Calritia.RSS.Controls
                 _newsfeed.ImageRetrieved += new EventHandler(newsfeed_ImageRetrieved);
                 _articles.FeedChanged += new EventHandler(articles_FeedChanged);
                 // A feed cached on disk is shown before the download ends.
+                _webStatus = _newsfeed.WebStatus;
                 MakeItems();
             }
             _newsfeed.Retrieve(_email);
         }
 
+        /// <summary>
+        /// The feed's status as the menu has last shown it.
+        /// </summary>
         [Browsable(false)]
         public WEB_STATUS WebStatus
         {
-            get { return _newsfeed == null ? WEB_STATUS.NotRetrieved : _newsfeed.WebStatus; }
+            get { return _webStatus; }
         }
 
         [Browsable(false)]
@@ -209,7 +217,8 @@ namespace Calritia.RSS.Controls
                 return;
             OnMenuThread(delegate
             {
-                if (_newsfeed.WebStatus == WEB_STATUS.Retrieved)
+                _webStatus = _newsfeed.WebStatus;
+                if (_webStatus == WEB_STATUS.Retrieved)
                     MakeItems();
                 if (WebStatus_Changed != null)
                     WebStatus_Changed(this, EventArgs.Empty);

@@ -247,7 +247,7 @@ namespace Calritia.RSS.Controls
                 }
                 else
                 {
-                    _checker = null;
+                    URL = null;
                     base.Dispose(disposing);
                 }
             }
