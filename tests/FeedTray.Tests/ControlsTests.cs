@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Calritia.RSS;
 using Calritia.RSS.Controls;
@@ -89,6 +90,9 @@ namespace FeedTray.Tests
                 CalritiaAdvertMenuItem otherItem = new CalritiaAdvertMenuItem();
                 otherItem.IsFixedItem = false;
                 new ContextMenuStrip().Items.AddRange(new ToolStripItem[] { fixedItem, otherItem });
+                // Mono opens a drop-down with the mouse only if its items were added on the menu's thread.
+                Thread addedOn = null;
+                fixedItem.DropDown.ItemAdded += delegate { addedOn = Thread.CurrentThread; };
                 fixedItem.EndInit();
                 otherItem.EndInit();
                 // The advert feed is downloaded once per process; this downloads it again, as its
@@ -96,6 +100,7 @@ namespace FeedTray.Tests
                 ((INewsFeed)typeof(MonthlyAdvert).GetField("ADVERT", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Retrieve();
                 Ui.WaitFor(() => fixedItem.DropDownItems.Count == 1 && otherItem.DropDownItems.Count == 1);
 
+                Assert.Same(Thread.CurrentThread, addedOn);
                 Assert.Equal("Calritia Feed Readers", fixedItem.Text);
                 Assert.Equal("Register FeedTray", otherItem.Text);
 
@@ -151,6 +156,23 @@ namespace FeedTray.Tests
                 VersionChecker.Get(versions).Check();
                 Ui.WaitFor(() => heard);
             });
+        }
+
+        [Fact]
+        public void FinalizedVersionItemDoesNotWaitForTheEndedThreadOfItsMenu()
+        {
+            // Mono marshals every thread's Send to the thread that made the first control: the UI thread.
+            Ui.Run(delegate { });
+            VersionNotificationMenuItem item = new VersionNotificationMenuItem();
+            Thread menuThread = new Thread(delegate () { new ContextMenuStrip().Items.Add(item); item.Owner.CreateControl(); });
+            menuThread.Start();
+            menuThread.Join();
+
+            MethodInfo dispose = typeof(VersionNotificationMenuItem).GetMethod("Dispose", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(bool) }, null);
+            Thread finalizer = new Thread(delegate () { dispose.Invoke(item, new object[] { false }); });
+            finalizer.IsBackground = true;
+            finalizer.Start();
+            Assert.True(finalizer.Join(5000));
         }
 
         [Fact]

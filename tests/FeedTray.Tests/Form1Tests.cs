@@ -145,6 +145,7 @@ namespace FeedTray.Tests
                 Form1 form = Start(Calritia, "", FeedTrayNotificationMode.Flash);
                 Ui.Answer<FeedTrayOptionsForm>(delegate (FeedTrayOptionsForm dialog)
                 {
+                    Assert.True(dialog.Controls.OfType<Label>().Max(l => l.Right) < Ui.Field<NumericUpDown>(dialog, "refreshTime").Left);
                     Ui.Field<TextBox>(dialog, "customerEmail").Text = "options@samples.example";
                     Ui.Field<NumericUpDown>(dialog, "refreshTime").Value = 5;
                     Ui.Field<NumericUpDown>(dialog, "imageSize").Value = 24;
@@ -258,6 +259,8 @@ namespace FeedTray.Tests
 
                 Item(form, "exitToolStripMenuItem").PerformClick();
                 Assert.True(form.IsDisposed);
+                // Under Mono an icon that is still shown when it is disposed keeps the program from ending.
+                Assert.False(Ui.Field<NotifyIcon>(Ui.Field<FlashingNotificationIcon>(form, "notifyIcon1"), "notifyIcon").Visible);
             });
         }
     }

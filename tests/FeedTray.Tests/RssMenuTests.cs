@@ -92,6 +92,7 @@ namespace FeedTray.Tests
                 menu.DropDownItems[0].PerformClick();
                 Assert.Equal(0, menu.NumberUnreadArticles);
                 Assert.Equal("Counted", menu.Text);
+                Assert.False(ControlsTests.Item<ToolStripMenuItem>(menu.DropDownItems, "Two").Font.Bold);
             });
         }
 

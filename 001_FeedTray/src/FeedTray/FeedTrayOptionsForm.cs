@@ -85,14 +85,14 @@ namespace FeedTray
             // 
             // customerEmail
             // 
-            this.customerEmail.Location = new System.Drawing.Point(210, 12);
+            this.customerEmail.Location = new System.Drawing.Point(230, 12);
             this.customerEmail.Name = "customerEmail";
             this.customerEmail.Size = new System.Drawing.Size(200, 20);
             this.customerEmail.TabIndex = 0;
             // 
             // refreshTime
             // 
-            this.refreshTime.Location = new System.Drawing.Point(210, 39);
+            this.refreshTime.Location = new System.Drawing.Point(230, 39);
             this.refreshTime.Maximum = new decimal(new int[] { 1440, 0, 0, 0 });
             this.refreshTime.Name = "refreshTime";
             this.refreshTime.Size = new System.Drawing.Size(80, 20);
@@ -100,7 +100,7 @@ namespace FeedTray
             // 
             // imageSize
             // 
-            this.imageSize.Location = new System.Drawing.Point(210, 65);
+            this.imageSize.Location = new System.Drawing.Point(230, 65);
             this.imageSize.Maximum = new decimal(new int[] { 64, 0, 0, 0 });
             this.imageSize.Minimum = new decimal(new int[] { 8, 0, 0, 0 });
             this.imageSize.Name = "imageSize";
@@ -111,7 +111,7 @@ namespace FeedTray
             // notificationMode
             // 
             this.notificationMode.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
-            this.notificationMode.Location = new System.Drawing.Point(210, 90);
+            this.notificationMode.Location = new System.Drawing.Point(230, 90);
             this.notificationMode.Name = "notificationMode";
             this.notificationMode.Size = new System.Drawing.Size(120, 21);
             this.notificationMode.TabIndex = 3;
@@ -119,7 +119,7 @@ namespace FeedTray
             // ok
             // 
             this.ok.DialogResult = System.Windows.Forms.DialogResult.OK;
-            this.ok.Location = new System.Drawing.Point(254, 126);
+            this.ok.Location = new System.Drawing.Point(274, 126);
             this.ok.Name = "ok";
             this.ok.Size = new System.Drawing.Size(75, 23);
             this.ok.TabIndex = 4;
@@ -129,7 +129,7 @@ namespace FeedTray
             // cancel
             // 
             this.cancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
-            this.cancel.Location = new System.Drawing.Point(335, 126);
+            this.cancel.Location = new System.Drawing.Point(355, 126);
             this.cancel.Name = "cancel";
             this.cancel.Size = new System.Drawing.Size(75, 23);
             this.cancel.TabIndex = 5;
@@ -139,7 +139,7 @@ namespace FeedTray
             // 
             this.AcceptButton = this.ok;
             this.CancelButton = this.cancel;
-            this.ClientSize = new System.Drawing.Size(422, 161);
+            this.ClientSize = new System.Drawing.Size(442, 161);
             this.Controls.Add(this.label1);
             this.Controls.Add(this.label2);
             this.Controls.Add(this.label3);

@@ -136,6 +136,10 @@ namespace Calritia.RSS.Controls
 
         protected override void Dispose(bool disposing)
         {
+            // Under Mono a NotifyIcon disposed while it is visible is left half removed, and the
+            // program cannot end; so the icon is hidden first.
+            if (disposing)
+                notifyIcon.Visible = false;
             if (disposing && components != null)
                 components.Dispose();
             base.Dispose(disposing);

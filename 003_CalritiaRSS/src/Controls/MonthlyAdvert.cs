@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.ComponentModel;
+using System.Threading;
 
 namespace Calritia.RSS.Controls
 {
@@ -89,8 +90,19 @@ namespace Calritia.RSS.Controls
             get { return _isFixedItem ? MonthlyAdvert.FixedAdvert : MonthlyAdvert.RestrictedAdvert; }
         }
 
+        /// <summary>
+        /// The advert arrives on the download thread; the item is changed on the thread that made
+        /// it, where its drop-down can be opened with the mouse.
+        /// </summary>
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
+
         private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
         {
+            if (_context != null && SynchronizationContext.Current != _context)
+            {
+                _context.Send(delegate { MonthlyAdvert_Retrieved(sender, e); }, null);
+                return;
+            }
             // If the feed has no article in the matching category, the property returns null and
             // the lines below throw.
             if (MonthlyAdvert.Status == WEB_STATUS.Retrieved) 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -240,7 +241,14 @@ namespace Calritia.RSS.Controls
         private void NewsFeeds_IsReadChanged(string feedTitle, string title, bool isRead)
         {
             if (_newsfeed != null && feedTitle == _newsfeed.Title)
-                OnMenuThread(delegate { ShowTitle(); });
+                OnMenuThread(delegate
+                {
+                    ShowTitle();
+                    // Mark All Read raises only this event, so the article entries follow it here.
+                    foreach (ToolStripItem item in DropDownItems)
+                        if (item.Tag is INewsArticle)
+                            item.Font = new Font(item.Font, ((INewsArticle)item.Tag).IsRead ? FontStyle.Regular : FontStyle.Bold);
+                });
         }
 
         private void Remove_Click(object sender, EventArgs e)

@@ -241,7 +241,9 @@ namespace Calritia.RSS.Controls
         {
             try
             {
-                if (Owner != null && Owner.InvokeRequired)
+                // A finalizer (disposing false) must not wait for the menu's thread, which may
+                // have ended.
+                if (disposing && Owner != null && Owner.InvokeRequired)
                 {
                     Owner.Invoke(new BoolHandler(Dispose), disposing);
                 }
