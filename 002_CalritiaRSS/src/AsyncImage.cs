@@ -39,8 +39,12 @@ namespace Calritia.RSS
                 // On the failure path the stream is null and Status is Error, so no image is read.
                 if (Status == WEB_STATUS.Processing)
                 {
-                    // A stream that cannot be decoded is only logged, and Image stays null.
-                    _img = Image.FromStream(data);
+                    // A stream that cannot be decoded is only logged, and Image stays null. The
+                    // image reads from a copy, because it needs its stream for as long as it lives
+                    // and the response stream is closed after this call.
+                    MemoryStream copy = new MemoryStream();
+                    data.CopyTo(copy);
+                    _img = Image.FromStream(copy);
                 }
             }
             catch (Exception e)

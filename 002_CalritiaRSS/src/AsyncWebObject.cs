@@ -180,9 +180,10 @@ namespace Calritia.RSS
         /// </summary>
         private void onResponded(IAsyncResult result)
         {
+            WebResponse response = null;
             try
             {
-                WebResponse response = _request.EndGetResponse(result);
+                response = _request.EndGetResponse(result);
 
                 Stream st = response.GetResponseStream();
 
@@ -197,6 +198,8 @@ namespace Calritia.RSS
             }
             catch(Exception e)
             {
+                if (response != null)
+                    response.Close();
                 Debug.WriteLine(e.ToString());
                 Debug.WriteLine("URL: " + URL);
                 SetStatus(WEB_STATUS.Error);

@@ -57,8 +57,9 @@ namespace Calritia.RSS
         }
 
         /// <summary>
-        /// The first occurrence of a key wins, and empty text is never stored. A domain attribute
-        /// becomes part of the key, for example category/books.
+        /// The first occurrence of a key wins, and empty text is never stored; with expandAttr an
+        /// empty element's href is stored instead. A domain attribute becomes part of the key, for
+        /// example category/books.
         /// </summary>
         private void RecurseParse(Dictionary<string, string> answer, XmlElement parentNode, string prefix, string[] skip, bool expandAttr, int maxLevels, int level)
         {
@@ -76,6 +77,11 @@ namespace Calritia.RSS
                         if (child.InnerText != "")
                         {
                             answer.Add(prefix + name, child.InnerText);
+                        }
+                        else if (expandAttr && child.GetAttribute("href") != "")
+                        {
+                            // An Atom link gives its address in href.
+                            answer.Add(prefix + name, child.GetAttribute("href"));
                         }
                     }
                     else

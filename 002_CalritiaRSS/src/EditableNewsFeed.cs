@@ -176,8 +176,8 @@ namespace Calritia.RSS
                 addElement(item, "link", article.Link);
                 addElement(item, "author", article.Author);
                 addElement(item, "guid", article.ID);
-                // The pubDate is written in the current culture's long format, not RFC 822.
-                addElement(item, "pubDate", article.PublicationDate.ToString("dddd, dd MMMM yyyy HH:mm:ss"));
+                // The pubDate is written in RFC 822 form, in universal time.
+                addElement(item, "pubDate", article.PublicationDate.ToUniversalTime().ToString("r"));
                 foreach (CATEGORY cat in article.Categories)
                 {
                     XmlElement catElement = addElement(item, "category", cat.Name);
@@ -193,7 +193,7 @@ namespace Calritia.RSS
                 }
                 if (article.CommentsURL != "")
                 {
-                    addElement(item, "comment", article.CommentsURL);
+                    addElement(item, "comments", article.CommentsURL);
                 }
                 foreach (INewsEnclosure anchor in article.Enclosures)
                 {

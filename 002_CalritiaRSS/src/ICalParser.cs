@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Calritia.RSS
 {
     /// <summary>
-    /// A minimal line-based reader for iCalendar. Splitting on both ':' and ';' means parameters
-    /// shift values into later fields, and a value containing ':' is cut at that point.
+    /// A minimal line-based reader for iCalendar. A line's name and parameters are split on ':'
+    /// and ';'; its value is everything after the first ':'.
     /// </summary>
     internal sealed class ICalParser : IFeedParser
     {
@@ -12,9 +12,8 @@ namespace Calritia.RSS
 
         public ICalParser(string content)
         {
-            // Lines end only at '\n'; a trailing '\r' stays on the last field, and folded
-            // continuation lines are not joined.
-            this._content = content.Split(new char[] { '\n' });
+            // Lines end at '\n' or "\r\n"; folded continuation lines are not joined.
+            this._content = content.Replace("\r\n", "\n").Split(new char[] { '\n' });
         }
 
         public IDictionary<string, string> Header
@@ -25,11 +24,9 @@ namespace Calritia.RSS
                 foreach (string line in _content)
                 {
                     string[] pair = line.Split(new char[] { ':', ';' });
-                    // Throws IndexOutOfRangeException if this key appears with no separator after
-                    // it.
                     if (pair[0] == "X-WR-CALNAME")
                     {
-                        header["title"] = pair[1];
+                        header["title"] = line.Substring(line.IndexOf(':') + 1);
                         // Only the first calendar name is used.
                         break;
                     }
@@ -45,16 +42,17 @@ namespace Calritia.RSS
             foreach (string line in _content)
             {
                 string[] pair = line.Split(new char[] { ':', ';' });
+                string value = line.Substring(line.IndexOf(':') + 1);
                 switch (pair[0])
                 {
                     case "BEGIN":
-                        if (pair[1] == "VEVENT")
+                        if (value == "VEVENT")
                             nextArticle = new Dictionary<string, string>();
                         break;
                     case "END":
                         if (nextArticle != null)
                         {
-                            if (pair[1] == "VEVENT")
+                            if (value == "VEVENT")
                             {
                                 // Events are dropped when they have the same title as one already
                                 // added, so repeated meetings show only once.
@@ -77,6 +75,8 @@ namespace Calritia.RSS
                                         answer.Add(created);
                                     }
                                 }
+                                // Lines after the event, such as a to-do's, belong to no article.
+                                nextArticle = null;
                             }
                         }
                         break;
@@ -85,22 +85,21 @@ namespace Calritia.RSS
                         {
                             // Dictionary.Add throws on a repeated key, such as a second SUMMARY in
                             // one event.
-                            nextArticle.Add("title", pair[1]);
-                            nextArticle.Add("description", pair[1]);
+                            nextArticle.Add("title", value);
+                            nextArticle.Add("description", value);
                         }
                         break;
                     case "DTSTART":
                         if (nextArticle != null)
                         {
-                            // The last field holds the date after any parameters. For example
-                            // 20240315T093000 gives "15/03 09:30". A date-only value shorter than
-                            // 13 characters throws.
-                            string date = pair[pair.Length - 1];
-                            string startTime = date.Substring(6, 2) + "/" + date.Substring(4, 2) + " " + date.Substring(9, 2) + ":" + date.Substring(11, 2);
+                            // The value follows any parameters. For example 20240315T093000 gives
+                            // "15/03 09:30", and the date-only 20240315 gives "15/03".
+                            string date = value;
+                            string startTime = date.Substring(6, 2) + "/" + date.Substring(4, 2);
+                            if (date.Length >= 13)
+                                startTime += " " + date.Substring(9, 2) + ":" + date.Substring(11, 2);
                             nextArticle.Add("category/Start Time", startTime);
-                            // pubDate takes field 1, which is a parameter rather than the date
-                            // when parameters are present.
-                            nextArticle.Add("pubDate", pair[1]);
+                            nextArticle.Add("pubDate", date);
                         }
                         break;
                     case "DTEND":
@@ -108,7 +107,7 @@ namespace Calritia.RSS
                     case "LINK":
                         if (nextArticle != null)
                         {
-                            nextArticle.Add("link", pair[1]);
+                            nextArticle.Add("link", value);
                         }
                         break;
                     case "ORGANIZER":
@@ -127,19 +126,19 @@ namespace Calritia.RSS
                     case "LOCATION":
                         if (nextArticle != null)
                         {
-                            nextArticle.Add("category/Location", pair[1]);
+                            nextArticle.Add("category/Location", value);
                         }
                         break;
                     case "UID":
                         if (nextArticle != null)
                         {
-                            nextArticle.Add("guid", pair[1]);
+                            nextArticle.Add("guid", value);
                         }
                         break;
                     case "CATEGORIES":
                         if (nextArticle != null)
                         {
-                            string[] cats = pair[1].Split(new char[] { ',' });
+                            string[] cats = value.Split(new char[] { ',' });
                             // Only the first of several comma-separated categories is kept.
                             nextArticle.Add("category/default", cats[0]);
                         }

@@ -318,11 +318,13 @@ namespace Calritia.RSS
         public void RefreshWfwComments()
         {
             // Only one download runs at a time. The completion handler sets the field back to null
-            // so a refresh can run again. new Uri throws when wfwCommentRssURL is empty.
+            // so a refresh can run again. new Uri throws when wfwCommentRssURL is empty, before
+            // the field is set.
             if (_asyncComments == null)
             {
+                Uri url = new Uri(wfwCommentRssURL);
                 _asyncComments = new AsyncTextfile();
-                _asyncComments.Retrieve(new Uri(wfwCommentRssURL), new EventHandler(wfwComments_Retrieved));
+                _asyncComments.Retrieve(url, new EventHandler(wfwComments_Retrieved));
             }
         }
         
@@ -346,7 +348,7 @@ namespace Calritia.RSS
                 // Title, author and link are escaped before they are joined into the XML text. The
                 // comment body is set through InnerText below, so the DOM escapes it.
                 xmldoc.LoadXml(
-                    "<?xml version=\"1.0\" encoding='iso-8859-1'?>" +
+                    "<?xml version=\"1.0\" encoding='utf-8'?>" +
                     "<item>" +
                     "  <title>" + SecurityElement.Escape(Title) + "</title>" +
                     "  <author>" + SecurityElement.Escape(fromEmail) + "</author>" +
@@ -357,8 +359,8 @@ namespace Calritia.RSS
                 e.InnerText = comment;
                 WebClient client = new WebClient();
 
-                // The body is sent as UTF-8 even though the declaration says iso-8859-1. Network
-                // errors from UploadData reach the caller.
+                // The body is sent as UTF-8, as the declaration says. Network errors from
+                // UploadData reach the caller.
                 byte[] response =
                 client.UploadData(wfwCommentsURL, "POST", Encoding.UTF8.GetBytes(xmldoc.OuterXml));
 

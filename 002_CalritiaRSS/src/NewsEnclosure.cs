@@ -55,7 +55,8 @@ namespace Calritia.RSS
             RegistryKey rk = Registry.ClassesRoot.OpenSubKey(extension);
             if (rk != null)
             {
-                return rk.GetValue("Content Type", "").ToString();
+                using (rk)
+                    return rk.GetValue("Content Type", "").ToString();
             }
             return "";
         }

@@ -306,10 +306,11 @@ namespace Calritia.RSS
             get
             {
                 // _doc is reset to null by the timer when another process writes the file, so the
-                // next access reloads it.
-                if (_doc == null)
-                    _doc = Load();
-                return _doc;
+                // next access reloads it. The local copy keeps such a reset from returning null.
+                XmlDocument doc = _doc;
+                if (doc == null)
+                    _doc = doc = Load();
+                return doc;
             }
         }
 

@@ -24,10 +24,14 @@ namespace Calritia.RSS
 		{
 			try
 			{
-				// Data arriving in any other status is ignored.
+				// Data arriving in any other status is ignored. The image reads from a copy,
+				// because it needs its stream for as long as it lives and the response stream is
+				// closed after this call.
 				if (Status == WebStatus.Retrieved)
 				{
-					_img = Image.FromStream(data);
+					MemoryStream copy = new MemoryStream();
+					data.CopyTo(copy);
+					_img = Image.FromStream(copy);
 				}
 			}
 			catch (System.Exception e)

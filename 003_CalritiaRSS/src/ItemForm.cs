@@ -24,7 +24,7 @@ namespace Calritia.RSS
 			InitializeComponent();
 			Text=item.Title;
 			_item=item;
-			if (_item.PublishDate!=DateTime.Today) Text+=" ("+_item.PublishDate.ToString("dd MMM - HH:mm")+")";
+			if (_item.PublishDate.Date!=DateTime.Today) Text+=" ("+_item.PublishDate.ToString("dd MMM - HH:mm")+")";
 		}
 		private void InitializeComponent()
 		{
@@ -149,6 +149,7 @@ namespace Calritia.RSS
 		{
 			initSpeech();
 			_character.Play("Announce");
+			_speechWait=true;
 			_character.Speak(sectionTitle+@"\Mrk=100\",null);
 			while (_speechWait)
 			{

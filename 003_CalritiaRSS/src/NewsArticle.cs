@@ -286,7 +286,7 @@ namespace Calritia.RSS {
 					Dictionary<string, INewsEnclosure> dict = new Dictionary<string, INewsEnclosure>();
 					foreach (XmlElement elem in _element.SelectNodes("enclosure")) {
 						INewsEnclosure enc = new NewsEnclosure(elem);
-						dict.Add(enc.URL, enc);
+						dict[enc.URL] = enc;
 					}
 					return dict;
 				}
@@ -301,7 +301,7 @@ namespace Calritia.RSS {
 
 		public INewsEnclosure AddEnclosureFromFile(string filename, string webFolder, string mimeType) {
 			UriBuilder b = new UriBuilder(webFolder);
-			b.Path = Path.GetFileName(filename);
+			b.Path = b.Path.TrimEnd('/') + "/" + Path.GetFileName(filename);
 			return AddEnclosure(b.Uri.ToString(), mimeType, File.ReadAllBytes(filename).Length);
 		}
 
@@ -441,7 +441,7 @@ namespace Calritia.RSS {
 			if (wfwCommentsURL != "") {
 
 				XmlDocument doc = new XmlDocument();
-				doc.LoadXml("<?xml version=\"1.0\" encoding='iso-8859-1'?><item>" +
+				doc.LoadXml("<?xml version=\"1.0\" encoding='utf-8'?><item>" +
 					"  <title></title>" +
 					"  <author></author>" +
 					"  <link></link>" +
@@ -516,11 +516,11 @@ namespace Calritia.RSS {
 			while (idx >= 0) {
 				if (idx + 1 < content.Length && content[idx + 1] == '#') {
 					int idx2 = content.IndexOf(';', idx);
-					if (idx2 > idx && (idx2 - idx) < 6) {
+					if (idx2 > idx && (idx2 - idx) < 10) {
 						string encoded = content.Substring(idx + 2, idx2 - idx - 2);
-						int ucode32 = int.Parse(encoded);
+						int ucode32 = encoded.StartsWith("x") || encoded.StartsWith("X") ? int.Parse(encoded.Substring(1), System.Globalization.NumberStyles.HexNumber) : int.Parse(encoded);
 						string res = Char.ConvertFromUtf32(ucode32);
-						content = content.Replace("&#" + ucode32 + ";", res);
+						content = content.Replace("&#" + encoded + ";", res);
 					}
 				}
 				idx = content.IndexOf('&', idx + 1);

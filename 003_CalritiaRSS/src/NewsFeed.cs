@@ -316,10 +316,10 @@ namespace Calritia.RSS
 
             // append the article to the whole news feed document
             XmlNode nodeChannel = _doc.DocumentElement.SelectSingleNode("channel");
-            // New articles go in as the channel's first child, ahead of the title and other
-            // channel elements, not after the existing items.
-            if (nodeChannel.HasChildNodes && nodeChannel.ChildNodes.Count > 0)
-                nodeChannel.InsertBefore(itemElement, nodeChannel.ChildNodes[0]);
+            // New articles go in ahead of the existing items, after the title and other channel
+            // elements.
+            if (nodeChannel.SelectSingleNode("item") != null)
+                nodeChannel.InsertBefore(itemElement, nodeChannel.SelectSingleNode("item"));
             else
                 nodeChannel.AppendChild(itemElement);
 
@@ -334,7 +334,7 @@ namespace Calritia.RSS
         public void RemoveArticle(string titleText)
         {
             XmlNode itemElement = null;
-            foreach (XmlNode candidate in _doc.DocumentElement.SelectNodes("channel/item"))
+            foreach (XmlNode candidate in _doc.GetElementsByTagName("item"))
                 if (candidate["title"] != null && candidate["title"].InnerText == (titleText ?? ""))
                 {
                     itemElement = candidate;
@@ -439,9 +439,8 @@ namespace Calritia.RSS
             tmpTable.Columns.Add("DT", typeof(DateTime));
             tmpTable.Columns.Add("Name", typeof(string));
 
-            // Only the articles currently visible are written back, so for an unregistered feed
-            // with more than 10 articles the hidden items are dropped from the document.
-            foreach(INewsArticle article in Articles.Values)
+            // Every article is written back, also those an unregistered feed does not show.
+            foreach(INewsArticle article in _articles.Values)
                 tmpTable.Rows.Add(new object[] {article.PublicationDate, article.Title});
 
             tmpTable.DefaultView.Sort = "DT DESC";
@@ -457,7 +456,7 @@ namespace Calritia.RSS
             {
                 // Articles are looked up by title again, so two articles with the same title end
                 // up as one entry.
-                INewsArticle article = Articles[rowView.Row["Name"].ToString()];
+                INewsArticle article = _articles[rowView.Row["Name"].ToString()];
                 nodeChannel.AppendChild(((NewsArticle)article)._element);
                 Debugger.WriteLine(rowView.Row["DT"].ToString() + ": " + rowView.Row["Name"].ToString());
             }
@@ -619,10 +618,9 @@ namespace Calritia.RSS
             try
             {
                 NewsFeed tmpFeed = new NewsFeed("file://" + filename, "");
-                // If loading fails, the stream is not closed and the method returns null.
-                FileStream fs = new FileStream(filename, FileMode.Open);
-                tmpFeed.ObjectSource(fs);
-                fs.Close();
+                // If loading fails, the stream is closed and the method returns null.
+                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                    tmpFeed.ObjectSource(fs);
 
                 return tmpFeed;
             }

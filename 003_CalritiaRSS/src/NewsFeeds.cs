@@ -310,7 +310,7 @@ namespace Calritia.RSS
 
         internal string FindForTitle(string title)
         {
-            XmlElement el = (XmlElement)feeds.SelectSingleNode(@"//feed[@title='" + title + @"']");
+            XmlElement el = (XmlElement)feeds.SelectSingleNode(@"//feed[@title=" + XPathLiteral(title) + "]");
             if (el == null)
                 return @"";
             else
@@ -319,10 +319,10 @@ namespace Calritia.RSS
 
         internal bool IsRead(string feedTitle, string article)
         {
-            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title='" + feedTitle.Replace("'", "`") + @"']");
+            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title=" + XPathLiteral(feedTitle) + "]");
             if(el != null) 
             { 
-                XmlElement artEl = (XmlElement)el.SelectSingleNode(@"article[@title='" + article + @"']");
+                XmlElement artEl = (XmlElement)el.SelectSingleNode(@"article[@title=" + XPathLiteral(article) + "]");
                 if (artEl == null) return false;
                 return artEl.GetAttribute(@"IsRead") == @"True";
             }
@@ -333,7 +333,7 @@ namespace Calritia.RSS
         internal IList<string> Articles(string feedTitle)
         {
             IList<string> result = new List<string>();
-            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title='" + feedTitle + @"']");
+            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title=" + XPathLiteral(feedTitle) + "]");
             if (el != null)
             {
                 foreach (XmlElement artEl in el.SelectNodes(@"article"))
@@ -369,7 +369,7 @@ namespace Calritia.RSS
             {
                 if (Array.IndexOf(feedURLs, url) < 0)
                 {
-                    el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url='" + url + @"']");
+                    el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url=" + XPathLiteral(url) + "]");
                     if (el.GetAttribute(@"deleteable") != @"False")
                     {
                         feeds.DocumentElement.RemoveChild(el);
@@ -413,7 +413,7 @@ namespace Calritia.RSS
 
         internal void SetFeedTitle(string url, string title)
         {
-            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url='" + url + @"']");
+            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url=" + XPathLiteral(url) + "]");
             if (el != null && el.GetAttribute(@"title") != title)
             {
                 el.SetAttribute(@"title", title);
@@ -423,7 +423,7 @@ namespace Calritia.RSS
 
         internal string GetFeedTitle(string url)
         {
-            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url='" + url + @"']");
+            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url=" + XPathLiteral(url) + "]");
             if (el != null)
                 return el.GetAttribute(@"title", @"");
             else
@@ -434,7 +434,7 @@ namespace Calritia.RSS
         {
             if (Contains(url))
             {
-                XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url='" + url + @"']");
+                XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url=" + XPathLiteral(url) + "]");
                 el.SetAttribute(@"deleteable", value.ToString());
                 Save();
             }
@@ -444,7 +444,7 @@ namespace Calritia.RSS
         {
             if (Contains(url))
             {
-                XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url='" + url + @"']");
+                XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url=" + XPathLiteral(url) + "]");
                 return el.GetAttribute(@"deleteable") == @"True";
             } 
             return true;
@@ -454,7 +454,7 @@ namespace Calritia.RSS
         {
             if (Contains(url))
             {
-                XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url='" + url + @"']");
+                XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@url=" + XPathLiteral(url) + "]");
                 if (el.GetAttribute(@"deleteable") != @"False")
                 {
                     feeds.DocumentElement.RemoveChild(el);
@@ -470,10 +470,10 @@ namespace Calritia.RSS
 
         internal void MarkRead(string feedTitle, string article, bool isRead)
         {
-            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title='" + feedTitle + @"']");
+            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title=" + XPathLiteral(feedTitle) + "]");
             if (el != null)
             {
-                XmlElement artEl = (XmlElement)el.SelectSingleNode(@"article[@title='" + article + @"']");
+                XmlElement artEl = (XmlElement)el.SelectSingleNode(@"article[@title=" + XPathLiteral(article) + "]");
                 if (artEl == null)
                 {
                     artEl = feeds.CreateElement(@"article");
@@ -491,10 +491,10 @@ namespace Calritia.RSS
 
         internal void RemoveArticle(string feedTitle, string article)
         {
-            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title='" + feedTitle + @"']");
+            XmlElement el = (XmlElement)feeds.DocumentElement.SelectSingleNode(@"feed[@title=" + XPathLiteral(feedTitle) + "]");
             if (el != null)
             {
-                XmlElement artEl = (XmlElement)el.SelectSingleNode(@"article[@title='" + article + @"']");
+                XmlElement artEl = (XmlElement)el.SelectSingleNode(@"article[@title=" + XPathLiteral(article) + "]");
                 if (artEl != null)
                 {
                     el.RemoveChild(artEl);
@@ -513,6 +513,18 @@ namespace Calritia.RSS
         }
 
         #endregion
+
+        /// <summary>
+        /// Quotes a value for an XPath expression, whichever quotes it holds.
+        /// </summary>
+        private static string XPathLiteral(string value)
+        {
+            if (value.IndexOf('\'') < 0)
+                return "'" + value + "'";
+            if (value.IndexOf('"') < 0)
+                return "\"" + value + "\"";
+            return "concat('" + value.Replace("'", "',\"'\",'") + "')";
+        }
 
         private void Save()
         {

@@ -154,8 +154,8 @@ namespace Calritia.RSS
 					if (list.IndexOf (node.InnerText) < 0) 
 					{
 						parent = (XmlElement)node.ParentNode;
-						// Only the first occurrence of each category text is checked; if that item
-						// is read, a later unread item with the same category does not add it.
+						// A category is added by its first unread item; a read item does not add it,
+						// so a later unread item with the same category still can.
 						if (parent.GetAttribute("IsRead") != bool.TrueString) 
 							list.Add (node.InnerText);
 					}
@@ -194,9 +194,8 @@ namespace Calritia.RSS
 							}
 						}
 						// Only the title is kept; the parsed date is discarded. An item with no
-						// title node throws here and ends the whole list early, returning the
-						// titles gathered so far.
-						list.Add (item.SelectSingleNode (me.ITEM_TITLE, nsMgr).InnerText);
+						// title node gives an empty title, and the list goes on.
+						list.Add (itxt (item, me.ITEM_TITLE));
 					}
 				}
 				catch (Exception) {}
@@ -217,9 +216,8 @@ namespace Calritia.RSS
 				try
 				{
 					DateTime publishDate;
-					// Matches on the attribute's presence, so an item marked with IsRead="False"
-					// counts as read here, unlike in IsRead.
-					foreach (XmlElement item in doc.DocumentElement.SelectNodes (me.ITEM_PATH + "[ not(@IsRead) ]", nsMgr)) 
+					// An item counts as read only with IsRead="True", as in IsRead.
+					foreach (XmlElement item in doc.DocumentElement.SelectNodes (me.ITEM_PATH + "[ not(@IsRead='True') ]", nsMgr)) 
 					{
 						publishDate = DateTime.Today;
 						XmlNode node = item.SelectSingleNode (me.PUBLICATION_DATE_PATH, nsMgr);
@@ -231,7 +229,7 @@ namespace Calritia.RSS
 							}
 							catch (Exception) {}
 						}
-						list.Add (item.SelectSingleNode (me.ITEM_TITLE, nsMgr).InnerText);
+						list.Add (itxt (item, me.ITEM_TITLE));
 					}
 				}
 				catch (Exception) {}
@@ -254,12 +252,11 @@ namespace Calritia.RSS
 			if (category == "")
 				xpath = me.ITEM_PATH + "[ not(" + me.ITEM_CATEGORY + ")]"; // title 
 
-			// No namespace manager is passed here, so prefixed paths such as the RDF ones throw
-			// XPathException.
-			foreach (XmlElement item in doc.DocumentElement.SelectNodes (xpath))
+			// The namespace manager resolves prefixed paths such as the RDF ones.
+			foreach (XmlElement item in doc.DocumentElement.SelectNodes (xpath, nsMgr))
 			{
 				DateTime publishDate = DateTime.Today;
-				XmlNode node = item.SelectSingleNode (me.PUBLICATION_DATE_PATH);
+				XmlNode node = item.SelectSingleNode (me.PUBLICATION_DATE_PATH, nsMgr);
 				if (node != null)
 				{
 					try 
@@ -279,14 +276,14 @@ namespace Calritia.RSS
 			if (doc == null) return new string[0];
 			ArrayList list = new ArrayList();
 
-			string xpath = me.ITEM_PATH + "[ not(@IsRead) and " + me.ITEM_CATEGORY + "=" + XPathLiteral(category) + "]"; 
+			string xpath = me.ITEM_PATH + "[ not(@IsRead='True') and " + me.ITEM_CATEGORY + "=" + XPathLiteral(category) + "]"; 
 			if (category == "")
-				xpath = me.ITEM_PATH + "[ not(@IsRead) and not(" + me.ITEM_CATEGORY + ")]"; 
+				xpath = me.ITEM_PATH + "[ not(@IsRead='True') and not(" + me.ITEM_CATEGORY + ")]"; 
 
-			foreach (XmlElement item in doc.DocumentElement.SelectNodes (xpath))
+			foreach (XmlElement item in doc.DocumentElement.SelectNodes (xpath, nsMgr))
 			{
 				DateTime publishDate = DateTime.Today;
-				XmlNode node = item.SelectSingleNode (me.PUBLICATION_DATE_PATH);
+				XmlNode node = item.SelectSingleNode (me.PUBLICATION_DATE_PATH, nsMgr);
 				if (node != null)
 				{
 					try 
@@ -317,21 +314,21 @@ namespace Calritia.RSS
 				XmlElement root = doc.DocumentElement;
 				// When several items share a title, only the first in document order is returned.
 				XmlElement item = (XmlElement)root.SelectSingleNode (me.ITEM_PATH 
-					+ "[" + me.ITEM_TITLE + "=" + XPathLiteral(title) + "]");
+					+ "[" + me.ITEM_TITLE + "=" + XPathLiteral(title) + "]", nsMgr);
 				if (item == null) return null; // failure
 
 				DateTime publishDate = DateTime.Today;
-				XmlNode node = item.SelectSingleNode(me.PUBLICATION_DATE_PATH);
+				XmlNode node = item.SelectSingleNode(me.PUBLICATION_DATE_PATH, nsMgr);
 				if (node != null)
 				{
 					try 
 					{
-						publishDate = DateTime.Parse(item.SelectSingleNode (me.PUBLICATION_DATE_PATH).InnerText);
+						publishDate = DateTime.Parse(item.SelectSingleNode (me.PUBLICATION_DATE_PATH, nsMgr).InnerText);
 					}
 					catch (Exception) {}
 				}
 				string category = "";
-				XmlNode catNode = item.SelectSingleNode (me.ITEM_CATEGORY);
+				XmlNode catNode = item.SelectSingleNode (me.ITEM_CATEGORY, nsMgr);
 				if (catNode != null) category = catNode.InnerText;
 
 				XmlNodeList enclList = item.SelectNodes (me.ITEM_ENCL_URL);
@@ -434,7 +431,7 @@ namespace Calritia.RSS
 		
 			XmlElement root = doc.DocumentElement;
 			XmlElement item = (XmlElement)root.SelectSingleNode (me.ITEM_PATH 
-				+ "[" + me.ITEM_TITLE + "=" + XPathLiteral(itemName) + "]");
+				+ "[" + me.ITEM_TITLE + "=" + XPathLiteral(itemName) + "]", nsMgr);
 			if (item != null) 
 				item.SetAttribute("IsRead", isRead.ToString());
 			else return false; // item not present
@@ -492,8 +489,8 @@ namespace Calritia.RSS
 			// Unlike UnreadItemsInCategory, an empty name is not mapped to items without a
 			// category.
 			int count = root.SelectNodes (me.ITEM_PATH 
-				+ "[ not(@IsRead) and " + me.ITEM_CATEGORY  + "="
-				+ XPathLiteral(catName) + "]"			
+				+ "[ not(@IsRead='True') and " + me.ITEM_CATEGORY  + "="
+				+ XPathLiteral(catName) + "]", nsMgr
 				).Count;
 
 			return count > 0;
@@ -516,8 +513,9 @@ namespace Calritia.RSS
 				status = REQUEST_STATUS.Error;
 				return;
 			}
-			// The body is always decoded as Windows-1252, whatever charset the response declares.
-			StreamReader reader = new StreamReader (response.GetResponseStream(), Encoding.GetEncoding(1252));
+			// The body is decoded as UTF-8, the encoding of XML that declares no other, unless it
+			// starts with a byte order mark.
+			StreamReader reader = new StreamReader (response.GetResponseStream());
 			string  text = reader.ReadToEnd();
 			reader.Close();
 
@@ -525,9 +523,7 @@ namespace Calritia.RSS
 			nsMgr = new XmlNamespaceManager(nt);
 			try 
 			{
-				// Double quotes are turned into single quotes before parsing; this also changes
-				// quotes in text content, not only around attributes.
-				doc.LoadXml (text.Replace("\"", "'"));
+				doc.LoadXml (text);
 			}
 			catch (Exception) 
 			{
@@ -540,9 +536,10 @@ namespace Calritia.RSS
 				}
 				catch (Exception ex)
 				{
-					// On a second failure the document stays as the empty placeholder root, so the
-					// code below finds no items.
-					StreamWriter writer = new StreamWriter(@"G:\temp.xml", false);
+					// On a second failure the document is the empty placeholder root again, so the
+					// code below finds no items. The text is kept in the temporary folder.
+					doc.LoadXml ("<" + me.FEED_ELEMENT + "/>");
+					StreamWriter writer = new StreamWriter(Path.Combine(Path.GetTempPath(), "temp.xml"), false);
 					writer.WriteLine (ex.Message);
 					writer.WriteLine (text);
 					writer.Close();

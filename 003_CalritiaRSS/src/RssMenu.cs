@@ -29,6 +29,7 @@ namespace Calritia.RSS
 		private static IRssItem _advert2;
 		private WebRequest request;
 		private REQUEST_STATUS _status=REQUEST_STATUS.NoURL;
+		private readonly SynchronizationContext _context=SynchronizationContext.Current;
 		public RssMenu(string url)
 		{
 			Image img=new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("smallLogo.bmp"));
@@ -351,12 +352,28 @@ namespace Calritia.RSS
 			}
 			XmlDocument x=new XmlDocument();
 			x.XmlResolver=null;
-			x.LoadXml(reply);
+			try
+			{
+				x.LoadXml(reply);
+			}
+			catch (Exception er) //not an advert feed
+			{
+				Console.WriteLine(@"Error Getting Advert:"+er.ToString());
+				return;
+			}
 			XmlElement el=(XmlElement)x.DocumentElement.SelectSingleNode("//item[category='Restricted']");
 			XmlElement el2=(XmlElement)x.DocumentElement.SelectSingleNode("//item[category='Fixed']");
 			_advert=this.makeItemFromElement(el);
 			_advert2=this.makeItemFromElement(el2);
-			if (_status==REQUEST_STATUS.Ready) this.MakeMenu();
+			if (_status==REQUEST_STATUS.Ready) OnMenuThread(delegate { MakeMenu(); });
+		}
+		/// <summary>
+		/// Web responses arrive on pool threads; the items are changed on the thread that made the menu.
+		/// </summary>
+		private void OnMenuThread(SendOrPostCallback call)
+		{
+			if (_context!=null) _context.Send(call,null);
+			else call(null);
 		}
 		private IRssItem makeItemFromElement(XmlElement elem)
 		{
@@ -393,7 +410,7 @@ namespace Calritia.RSS
 			switch (this._agg.Status)
 			{
 				case REQUEST_STATUS.Ready:
-					MakeMenu();
+					OnMenuThread(delegate { MakeMenu(); });
 					_status=_agg.Status;
 					if (Updated!=null) Updated(this,new EventArgs());
 					break;

@@ -135,6 +135,12 @@ namespace Calritia.RSS
 		int cnt =0;
 		private void Flash_Tick(object o)
 		{
+			// The timer ticks on a pool thread; the panel is changed on its status bar's thread.
+			if (Parent != null && Parent.InvokeRequired)
+			{
+				Parent.BeginInvoke(new System.Threading.TimerCallback(Flash_Tick), o);
+				return;
+			}
 			if (_menu != null && _menu.Status == REQUEST_STATUS.Ready && _menu.NumberUnreadItems > 0)
 			{
 				switch (_action)
@@ -163,18 +169,26 @@ namespace Calritia.RSS
 
 		private void Spin_Tick(object o)
 		{
-			// Spinning stops once the fetch has ended, whether it succeeded or failed.
+			if (Parent != null && Parent.InvokeRequired)
+			{
+				Parent.BeginInvoke(new System.Threading.TimerCallback(Spin_Tick), o);
+				return;
+			}
+			// Spinning stops once the fetch has ended, whether it succeeded or failed. A tick
+			// that was already under way finds the timer gone.
 			if (_menu.Status == REQUEST_STATUS.Ready || _menu.Status == REQUEST_STATUS.Error)
 			{
-				_spintimer.Dispose();
+				if (_spintimer != null)
+					_spintimer.Dispose();
 				_spintimer= null;
 			}
 			else 
 			{
-				// cnt wraps at 8, so ICONS[cnt%16] only uses indexes 0–3. Four frames h1–h4 are
-				// followed by four ticks of h0, so a full turn takes 400 ms at 50 ms a tick.
+				// Flash_Tick leaves cnt anywhere below 16, so ICONS[cnt%8] uses indexes 0–3
+				// only when cnt%8 is below 4. Four frames h1–h4 are followed by four ticks of
+				// h0, so a full turn takes 400 ms at 50 ms a tick.
 				if (cnt % 8 < 4)
-					Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream(ICONS[cnt%16]));
+					Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream(ICONS[cnt%8]));
 				else 
 					Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("h0.ico"));
 
@@ -256,7 +270,7 @@ namespace Calritia.RSS
 			}
 			set 
 			{ 
-				RssUtils.RssKey.SetValue("Agent", "Merlin");
+				RssUtils.RssKey.SetValue("Agent", value);
 			}
 		}
 	}

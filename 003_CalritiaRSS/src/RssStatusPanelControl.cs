@@ -215,7 +215,7 @@ namespace Calritia.RSS
 			}
 			set 
 			{ 
-				RssUtils.RssKey.SetValue("Agent", "Merlin");
+				RssUtils.RssKey.SetValue("Agent", value);
 			}
 		}
 

@@ -45,9 +45,9 @@ namespace Calritia.RSS
 			ITEM_DESCRIPTION="description";
 			ITEM_LINK = "link";
 			ITEM_CATEGORY="dc:subject";
-			ITEM_ENCL_URL = "enclosure@url";
-			ITEM_ENCL_TYPE = "enclosure@type";
-			ITEM_ENCL_LENGTH = "enclosure@length";
+			ITEM_ENCL_URL = "enclosure/@url";
+			ITEM_ENCL_TYPE = "enclosure/@type";
+			ITEM_ENCL_LENGTH = "enclosure/@length";
 		}
 	}
 

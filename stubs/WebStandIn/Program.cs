@@ -82,7 +82,8 @@ namespace WebStandIn
                 else if (request[0] == "POST")
                 {
                     XmlDocument item = new XmlDocument();
-                    item.LoadXml(Encoding.UTF8.GetString(body));
+                    // Read as bytes, so the encoding that the item declares is the one used.
+                    item.Load(new MemoryStream(body));
                     lock (Posts)
                         Comments(address, file).Add(item.DocumentElement.OuterXml);
                     answer = "OK";

@@ -65,9 +65,14 @@ namespace FeedTray.Tests
             {
                 INewsFeed feed = LibraryTests.Retrieved(Ui.FeedFile(Ui.Rss("<title>Read From The Menu</title>"
                     + "<item><title>First</title><description>&lt;b&gt;Bold&lt;/b&gt; &amp;amp; plain</description></item>"
-                    + "<item><title>Second</title></item>")));
-                ToolStripItem[] items = new MenuItemCollection(feed).MakeArticleItems(false);
+                    + "<item><title>Second</title><enclosure url=\"http://x.example/second.mp3\" length=\"1\" type=\"audio/mpeg\"/></item>")));
+                MenuItemCollection collection = new MenuItemCollection(feed);
+                collection.MakeArticleItems(false);
+                ToolStripItem[] items = collection.MakeArticleItems(false);
                 ToolStripMenuItem first = (ToolStripMenuItem)items.Single(i => i.Text == "First");
+                // A rebuild leaves one handler of the collection on each article.
+                EventHandler handlers = (EventHandler)typeof(NewsArticle).GetField("IsReadChanged", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(feed["First"]);
+                Assert.Single(handlers.GetInvocationList(), h => h.Target == collection);
 
                 ToolStripItem description = first.DropDownItems[0];
                 Assert.Equal("Bold & plain", description.Text);
@@ -75,6 +80,10 @@ namespace FeedTray.Tests
                 Assert.True(feed["First"].IsRead);
                 Assert.False(first.Font.Bold);
                 Assert.False(feed["Second"].IsRead);
+
+                // No browser starts here; the enclosure's click still marks its article read.
+                Item<ToolStripItem>(((ToolStripMenuItem)items.Single(i => i.Text == "Second")).DropDownItems, "second.mp3").PerformClick();
+                Assert.True(feed["Second"].IsRead);
 
                 items[0].PerformClick();
                 Assert.Equal(0, feed.NumberUnreadArticles);
@@ -140,6 +149,22 @@ namespace FeedTray.Tests
                 Assert.Empty(older.DropDownItems);
 
                 Assert.Equal("Version information unavailable", CheckedVersionItem(new Uri("file:///nonexistent/versions.xml")).Text);
+
+                VersionNotificationMenuItem missing = CheckedVersionItem(Ui.FeedFile(Ui.Rss("<title>Versions</title>"
+                    + "<item><title>FeedTray v98.0</title><link>http://www.fabrikam.example/MissingSetup.exe</link></item>")));
+                missing.DropDownItems[0].PerformClick();
+                Ui.WaitFor(() => missing.Text == "Could not download FeedTray");
+
+                // An item whose address is not set yet, in a drop-down that opens.
+                ToolStripMenuItem parent = new ToolStripMenuItem("Versions");
+                VersionNotificationMenuItem unset = new VersionNotificationMenuItem();
+                parent.DropDownItems.Add(unset);
+                ContextMenuStrip strip = new ContextMenuStrip();
+                strip.Items.Add(parent);
+                unset.EndInit();
+                strip.Show(0, 0);
+                parent.ShowDropDown();
+                strip.Close();
             });
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Calritia.RSS;
@@ -93,6 +94,17 @@ namespace FeedTray.Tests
                 OpenContextMenu(enclosures);
                 Ui.Answer<Form>(delegate (Form question) { question.DialogResult = DialogResult.Yes; });
                 Ui.Field<ToolStripMenuItem>(enclosures, "removeEnclosure").PerformClick();
+
+                // An edit with a size that is no number is refused and keeps the enclosure.
+                enclosures.SelectedIndex = 0;
+                Ui.Answer<EnclosureForm>(delegate (EnclosureForm dialog)
+                {
+                    dialog.Sizebytes.Text = "twenty";
+                    dialog.AcceptButton.PerformClick();
+                });
+                MethodInfo doubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                Assert.Throws<TargetInvocationException>(() => doubleClick.Invoke(enclosures, new object[] { EventArgs.Empty }));
+                Assert.Equal(REGISTRATION_STATUS.NotChecked, Ui.Field<RssArticleList>(form, "articleList").RegistrationStatus);
 
                 INewsArticle article = (INewsArticle)enclosures.Article;
                 Assert.Equal("http://x.example/media/new.mp3", article.Enclosures.Single().URL.ToString());

@@ -134,6 +134,10 @@ namespace FeedTray.Tests
 
                 Assert.Equal(Calritia, Settings.Default.URLs);
                 Assert.DoesNotContain(menu, Menus(form));
+
+                // The first entry has no comma before it.
+                ControlsTests.Item<ToolStripItem>(Menus(form).Single(m => m.URL == new Uri(Calritia)).DropDownItems, "Remove").PerformClick();
+                Assert.Equal("", Settings.Default.URLs);
             });
         }
 
@@ -250,12 +254,17 @@ namespace FeedTray.Tests
         {
             Ui.Run(delegate
             {
-                Form1 form = Start(Calritia, "", FeedTrayNotificationMode.Flash);
+                Form1 form = Start(Calritia, "tray+about@samples.example", FeedTrayNotificationMode.Flash);
+                RssMenu messages = Ui.Field<RssMenu>(form, "pmMenu");
+                Uri asked = messages.URL;
                 DateTime shown = DateTime.Now;
                 Item(form, "aboutToolStripMenuItem").PerformClick();
                 Assert.True(form.Visible);
                 Ui.WaitFor(() => !form.Visible);
                 Assert.True(DateTime.Now - shown >= TimeSpan.FromSeconds(5));
+                // The hidden form's tick asks for the personal messages of the same address again.
+                Assert.Equal(asked, messages.URL);
+                Assert.Equal("?email=tray%2Babout%40samples.example", messages.URL.Query);
 
                 Item(form, "exitToolStripMenuItem").PerformClick();
                 Assert.True(form.IsDisposed);

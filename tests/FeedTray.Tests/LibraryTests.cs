@@ -48,17 +48,22 @@ namespace FeedTray.Tests
             Ui.Run(delegate
             {
                 INewsFeed atom = Retrieved(Ui.FeedFile("<feed xmlns=\"http://www.w3.org/2005/Atom\"><title>Atom Feed</title>"
-                    + "<entry><title>Entry</title><id>urn:1</id><content>Body</content></entry></feed>"));
+                    + "<entry><title>Entry</title><id>urn:1</id><link href=\"http://x.example/entry\"/><content>Body</content></entry></feed>"));
                 Assert.Equal("Atom Feed", atom.Title);
                 Assert.Equal("urn:1", atom.Articles[0].ID);
                 Assert.Equal("Body", atom.Articles[0].Description);
+                Assert.Equal("http://x.example/entry", atom.Articles[0].Link);
 
-                INewsFeed ical = Retrieved(Ui.FeedFile("BEGIN:VCALENDAR\nX-WR-CALNAME:Meetings\n"
-                    + "BEGIN:VEVENT\nSUMMARY:Standup\nDTSTART:20240315T093000\nEND:VEVENT\n"
-                    + "BEGIN:VEVENT\nSUMMARY:Standup\nDTSTART:20240316T093000\nEND:VEVENT\nEND:VCALENDAR\n"));
+                // Lines end in CR LF, as calendar files usually do.
+                INewsFeed ical = Retrieved(Ui.FeedFile(("BEGIN:VCALENDAR\nX-WR-CALNAME:Meetings\n"
+                    + "BEGIN:VEVENT\nSUMMARY:Standup\nDTSTART;TZID=Europe/London:20240315T093000\nEND:VEVENT\n"
+                    + "BEGIN:VEVENT\nSUMMARY:Standup\nDTSTART:20240316T093000\nEND:VEVENT\n"
+                    + "BEGIN:VEVENT\nSUMMARY:Review: part 2\nDTSTART;VALUE=DATE:20240317\nEND:VEVENT\n"
+                    + "BEGIN:VTODO\nSUMMARY:Write the notes\nEND:VTODO\nEND:VCALENDAR\n").Replace("\n", "\r\n")));
                 Assert.Equal("Meetings", ical.Title);
-                Assert.Single(ical.Articles, a => a.Title == "Standup");
+                Assert.Equal(new[] { "Standup", "Review: part 2" }, ical.Articles.Take(2).Select(a => a.Title));
                 Assert.Contains(new CATEGORY("Start Time", "15/03 09:30"), ical.Articles[0].Categories);
+                Assert.Contains(new CATEGORY("Start Time", "17/03"), ical.Articles[1].Categories);
             });
         }
 
@@ -159,6 +164,7 @@ namespace FeedTray.Tests
 
                 Uri copy = new Uri(Path.GetTempFileName());
                 feed.SaveCopyAs(copy.ToString());
+                Assert.Matches(@"<pubDate>\w{3}, \d{2} \w{3} \d{4} \d{2}:\d{2}:\d{2} GMT</pubDate>", File.ReadAllText(copy.LocalPath));
                 IEditableNewsFeed loaded = NewsFeeds.LoadForEditing(copy, "editor@samples.example", null);
                 Ui.WaitFor(() => loaded.WebStatus == WEB_STATUS.Retrieved);
 

@@ -31,7 +31,12 @@ namespace FeedTray.Tests
                 marshal.CreateControl();
                 ready.Set();
                 while (true)
+                {
                     Application.Run();
+                    // After Application.Exit (the Exit test) Mono leaves a plain context on the
+                    // thread; controls made later need the Windows Forms one, as in a program.
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                }
             });
             thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);

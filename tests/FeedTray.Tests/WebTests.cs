@@ -91,18 +91,18 @@ namespace FeedTray.Tests
                 int arrived = 0;
                 article.wfwCommentsChanged += delegate { arrived++; };
 
-                article.MakeWfwComment("Made in a test", "tester@samples.example");
+                article.MakeWfwComment("Made in a café", "tester@samples.example");
                 // Another test's load of these comments may still be under way, so this loads
                 // them again until the new comment is there.
                 Ui.WaitFor(delegate
                 {
                     article.RefreshWfwComments();
-                    return arrived > 0 && article.wfwComments.Any(c => c.Description == "Made in a test");
+                    return arrived > 0 && article.wfwComments.Any(c => c.Description == "Made in a café");
                 });
 
                 Assert.Contains(article.wfwComments, c => c.Description == "Which rocket was it?");
                 COMMENT made = article.wfwComments.Last();
-                Assert.Equal("Made in a test", made.Description);
+                Assert.Equal("Made in a café", made.Description);
                 Assert.Equal("tester@samples.example", made.Author);
                 Assert.Equal("Science story 1", made.Title);
             });

@@ -327,10 +327,11 @@ namespace FeedTray
                 // email query.
                 if (expiry != DateTime.MinValue)
                 {
+                    // A tick after About comes here again: the handler is taken off before it is
+                    // added, and the query replaces the one an earlier tick set.
+                    pmMenu.WebStatus_Changed -= new EventHandler(pmMenu_WebStatus_Changed);
                     pmMenu.WebStatus_Changed += new EventHandler(pmMenu_WebStatus_Changed);
-                    // The URL set in the designer has no query, so "?" starts a new query string
-                    // here.
-                    pmMenu.URL = new Uri(pmMenu.URL.ToString() + "?" + "email=" + FeedTray.Properties.Settings.Default.CustomerEmail);
+                    pmMenu.URL = new Uri(pmMenu.URL.GetLeftPart(UriPartial.Path) + "?" + "email=" + Uri.EscapeDataString(FeedTray.Properties.Settings.Default.CustomerEmail));
                 }
             }
             LoadMenus();
@@ -340,11 +341,10 @@ namespace FeedTray
 
         private void pmMenu_WebStatus_Changed(object sender, EventArgs e)
         {
-            // This marshals through Owner, not this form. With no Owner the body runs on the
-            // calling thread.
-            if (this.Owner != null && this.Owner.InvokeRequired == true)
+            // make sure you invoke the control
+            if (this.InvokeRequired == true)
             {
-                this.Owner.Invoke(new EventHandler(pmMenu_WebStatus_Changed), sender, e);
+                this.Invoke(new EventHandler(pmMenu_WebStatus_Changed), sender, e);
                 return;
             }           
             try
@@ -409,9 +409,11 @@ namespace FeedTray
             }
             RssMenu menu = (RssMenu)sender;
 
-            // Remove from config
-
-            FeedTray.Properties.Settings.Default.URLs = FeedTray.Properties.Settings.Default.URLs.Replace(","+menu.URL,"");
+            // Remove from config: every entry that names the menu's feed, wherever it stands and
+            // however its address is written
+            List<string> urls = new List<string>(FeedTray.Properties.Settings.Default.URLs.Split(','));
+            urls.RemoveAll(delegate (string url) { return new Uri(url) == menu.URL; });
+            FeedTray.Properties.Settings.Default.URLs = string.Join(",", urls.ToArray());
             FeedTray.Properties.Settings.Default.Save();
 
             contextMenuStrip1.Items.Remove(menu);
@@ -423,7 +425,7 @@ namespace FeedTray
             // Add the feed to the list of newsfeeds in FeedSettings (permenantly)
             INewsFeed newsfeed = NewsFeeds.AddFeed(new Uri(Clipboard.GetText()));
             // The leading comma keeps the setting in the comma-separated form that LoadMenus
-            // splits and menu_RemoveMe_Click matches.
+            // and menu_RemoveMe_Click split.
             FeedTray.Properties.Settings.Default.URLs += "," + newsfeed.URL;
             FeedTray.Properties.Settings.Default.Save();
             // update the menus

@@ -129,9 +129,11 @@ namespace Calritia.RSS.Controls
             item.DropDownOpened += new EventHandler(item_DropDownOpened);
             item.DropDownClosed += new EventHandler(item_DropDownClosed);
             item.Tag = article;
-            // These subscriptions are added on every build and never removed, so the article keeps
-            // old collections alive and calls their handlers.
+            // Each build subscribes again, so the subscriptions of an earlier build are taken off
+            // first and every change runs each handler once.
+            article.IsReadChanged -= new EventHandler(article_IsReadChanged);
             article.IsReadChanged += new EventHandler(article_IsReadChanged);
+            article.ImageChanged -= new EventHandler(article_ImageChanged);
             article.ImageChanged += new EventHandler(article_ImageChanged);
             // Bold marks an unread article, regular a read one; article_IsReadChanged keeps this
             // up to date.
@@ -502,7 +504,9 @@ namespace Calritia.RSS.Controls
             {
                 if (enclosure.URL.ToString().EndsWith(fileName))
                 {
-                    OpenWebLink(enclosure.URL.ToString());
+                    // As in the other handlers, a browser that fails to start ends the click.
+                    try { OpenWebLink(enclosure.URL.ToString()); }
+                    catch (Exception) { }
                     break;
 
                 }
@@ -545,12 +549,16 @@ namespace Calritia.RSS.Controls
 
         void article_ImageChanged(object sender, EventArgs e)
         {
-            // Checks the direct children of each top-level item, which covers articles under a
-            // category without a domain. Articles under a domain are one level deeper and are not
-            // reached.
+            // Checks each top-level item, and else its direct children, which covers articles
+            // under a category without a domain. Articles under a domain are one level deeper and
+            // are not reached.
             foreach (ToolStripItem item in _lastMadeArticles)
             {
-                if (item is ToolStripMenuItem && ((ToolStripMenuItem)item).HasDropDownItems)
+                if ((INewsArticle)item.Tag == (INewsArticle)sender)
+                {
+                    SetItemImage(item, ((INewsArticle)sender).Image);
+                }
+                else if (item is ToolStripMenuItem && ((ToolStripMenuItem)item).HasDropDownItems)
                 {
                     foreach (ToolStripItem i in ((ToolStripMenuItem)item).DropDownItems)
                     {

@@ -98,14 +98,16 @@ namespace Calritia.RSS.Controls
 
         private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
         {
-            if (_context != null && SynchronizationContext.Current != _context)
+            // MonthlyAdvert raises the event with no sender; the call passed on to the item's
+            // thread has the item as its sender. (A check of the thread's current context would
+            // pass it on again and again once the thread's message loop has installed another.)
+            if (_context != null && sender != this)
             {
-                _context.Send(delegate { MonthlyAdvert_Retrieved(sender, e); }, null);
+                _context.Send(delegate { MonthlyAdvert_Retrieved(this, e); }, null);
                 return;
             }
-            // If the feed has no article in the matching category, the property returns null and
-            // the lines below throw.
-            if (MonthlyAdvert.Status == WEB_STATUS.Retrieved) 
+            // A feed with no article in the matching category leaves the item as it is.
+            if (MonthlyAdvert.Status == WEB_STATUS.Retrieved && Advert != null) 
             {
                 SetMainText(Advert.Title);
                 SetToolTip(Advert.Author);
@@ -191,12 +193,19 @@ namespace Calritia.RSS.Controls
             Text = "Restricted";
         }
 
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
+
         /// <summary>
         /// Same rules as FixedAdvertItem, but for the restricted advert.
         /// </summary>
         private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
         {
-            if (MonthlyAdvert.Status == WEB_STATUS.Retrieved) 
+            if (_context != null && sender != this)
+            {
+                _context.Send(delegate { MonthlyAdvert_Retrieved(this, e); }, null);
+                return;
+            }
+            if (MonthlyAdvert.Status == WEB_STATUS.Retrieved && MonthlyAdvert.RestrictedAdvert != null) 
             {
                 SetMainText(MonthlyAdvert.RestrictedAdvert.Title);
                 SetToolTip(MonthlyAdvert.RestrictedAdvert.Author);

@@ -310,21 +310,27 @@ namespace Calritia.RSS.Controls
 
 		private void Enclosure_Click(object sender, EventArgs e)
 		{
-			ToolStripMenuItem item = (ToolStripMenuItem)sender;
-			string title = item.OwnerItem.Text;
-            Calritia.RSS.NewsFeeds.Instance.MarkRead(_newsfeed.Title, title, true);
-			INewsArticle article = _newsfeed.Articles[title];
-			string enclText = item.Text;
-			foreach (INewsEnclosure encl in article.Enclosures.Values)
+			try
 			{
-				// EndsWith can match a different enclosure whose URL shares the same file-name
-				// suffix; the first match wins.
-				if (encl.URL.EndsWith(enclText))
+				ToolStripMenuItem item = (ToolStripMenuItem)sender;
+				string title = item.OwnerItem.Text;
+				Calritia.RSS.NewsFeeds.Instance.MarkRead(_newsfeed.Title, title, true);
+				INewsArticle article = _newsfeed.Articles[title];
+				string enclText = item.Text;
+				foreach (INewsEnclosure encl in article.Enclosures.Values)
 				{
-					if (IsWebUrl(encl.URL))
-						Process.Start(encl.URL);
-					break;
+					// EndsWith can match a different enclosure whose URL shares the same file-name
+					// suffix; the first match wins.
+					if (encl.URL.EndsWith(enclText))
+					{
+						if (IsWebUrl(encl.URL))
+							Process.Start(encl.URL);
+						break;
+					}
 				}
+			}
+			catch (System.Exception)
+			{
 			}
 		}
 

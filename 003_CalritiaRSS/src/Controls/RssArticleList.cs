@@ -174,7 +174,7 @@ namespace Calritia.RSS.Controls
         [Browsable(false)]
         public REGISTRATION_STATUS RegistrationStatus
         {
-            get { return _newsfeed.RegistrationStatus; }
+            get { return _newsfeed == null ? REGISTRATION_STATUS.NotChecked : _newsfeed.RegistrationStatus; }
         }
 
         /// <summary>
@@ -296,9 +296,8 @@ namespace Calritia.RSS.Controls
             {
                 this.ListArticles();
                 // The list is rebuilt from scratch, so the changed article is reselected by its
-                // title. With ShowCommentCount on, the item text carries a suffix, so this title
-                // will not match it.
-                this.SelectedItem = article.Title;
+                // title, with the placeholder count that ListArticles puts after it.
+                this.SelectedItem = ShowCommentCount ? article.Title + " (?)" : article.Title;
             }
         }
 
@@ -410,6 +409,10 @@ namespace Calritia.RSS.Controls
                     {
                         article = _editableNewsFeed[title.Substring(0, title.LastIndexOf(" ("))];
                     }
+                    // An article whose comments are not loaded, or could not be, keeps its
+                    // placeholder, and the pass goes on to the next.
+                    if (article == null || article.wfwComments == null)
+                        continue;
                     Int32 comments = article.wfwComments.Count;
                     // This replaces the placeholder, for example "News (?)" becomes "News (3)"
                     // when wfwComments holds 3 entries.

@@ -126,9 +126,12 @@ namespace Calritia.RSS.Controls
                     {
                         IEditableNewsArticle iena = (IEditableNewsArticle)_article;
                         // An edit is made as a removal followed by an add, so the enclosure ends
-                        // up at the end of the list. The old entry is found by its URL.
+                        // up at the end of the list. The old entry is found by its URL. As for an
+                        // add, an invalid size or URL throws before anything is changed.
+                        Uri url = new Uri(form.WebPath.Text + form.Filename.Text);
+                        int size = Int32.Parse(form.Sizebytes.Text);
                         iena.RemoveEnclosure(((INewsEnclosure)SelectedItem).URL);
-                        iena.AddEnclosure(new Uri(form.WebPath.Text + form.Filename.Text), form.MimeType.Text, Int32.Parse(form.Sizebytes.Text));
+                        iena.AddEnclosure(url, form.MimeType.Text, size);
                     }
                 }
                 // The list is rebuilt whether the dialog was accepted or cancelled.

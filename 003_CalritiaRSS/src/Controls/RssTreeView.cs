@@ -46,8 +46,7 @@ namespace Calritia.RSS.Controls
 			// subscription when the control is hosted in the designer.
 			if(!DesignMode)
 			{
-				// The handler is attached to a shared instance and never detached, so that
-				// instance keeps this control reachable after the form closes.
+				// The handler is attached to a shared instance; Dispose detaches it.
 				NewsFeeds.Instance.IsReadChanged += new NewsFeeds.IsReadChangedHandler(Instance_IsReadChanged);
 			}
 			// Keeps the selected article highlighted while focus is in one of the linked recipient
@@ -346,7 +345,8 @@ namespace Calritia.RSS.Controls
 					TreeNode c = AddorFindCategory(article.Category);
 						
 					TreeNode n = c.Nodes.Add(article.Title, article.Title);
-					// Unread articles are drawn in blue. Instance_IsReadChanged turns them black.
+					// Unread articles are drawn in blue. Instance_IsReadChanged turns them black when
+					// read, and blue again when unread.
 					if(!article.IsRead)
 						n.ForeColor = Color.Blue;
 					n.Tag = article;
@@ -492,13 +492,14 @@ namespace Calritia.RSS.Controls
 
 					if(ef.ShowDialog()==DialogResult.OK)
 					{
+						// int.Parse throws if the size box does not hold a whole number, before
+						// the old enclosure is removed.
+						int size = int.Parse(ef.Sizebytes.Text);
 						// Pending edits are saved first because AddEnclosureToArticle re-runs the
 						// select handler, which resets the linked controls from the article.
 						LoadValuesFromRecipients();
 						a.Enclosures.Remove(ne.URL);
-						// int.Parse throws if the size box does not hold a whole number. By then
-						// the old enclosure has already been removed.
-						AddEnclosureToArticle(articleTitle, ef.WebPath.Text + "/" + ef.Filename.Text, ef.MimeType.Text, int.Parse(ef.Sizebytes.Text));
+						AddEnclosureToArticle(articleTitle, ef.WebPath.Text + "/" + ef.Filename.Text, ef.MimeType.Text, size);
 					}
 				}
 			}
@@ -641,7 +642,7 @@ namespace Calritia.RSS.Controls
 		/// </summary>
 		private void RssTreeView_AfterLabelEdit(object sender, NodeLabelEditEventArgs e)
 		{
-			if(!e.CancelEdit)
+			if(!e.CancelEdit && e.Label != null)
 			{
 				// Renaming an article changes its title, which is also its key for later lookups.
 				if(e.Node.Tag!=null)
@@ -683,9 +684,15 @@ namespace Calritia.RSS.Controls
 						TreeNode[] tn = Nodes.Find(title, true);
 						if(tn.Length>0)
 						{
-							tn[0].ForeColor = System.Drawing.Color.Black;
+							tn[0].ForeColor = isRead ? System.Drawing.Color.Black : System.Drawing.Color.Blue;
 						}
 					}
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			NewsFeeds.Instance.IsReadChanged -= new NewsFeeds.IsReadChangedHandler(Instance_IsReadChanged);
+			base.Dispose(disposing);
 		}
 
 		private void RssTreeView_KeyDown(object sender, KeyEventArgs e)

@@ -91,6 +91,11 @@ namespace Calritia.RSS.Controls
 
 		void client_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
 		{
+			if(e.Error != null || e.Cancelled)
+			{
+				MessageBox.Show("The update could not be downloaded.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
+			}
 			DialogResult result = MessageBox.Show("An Update has been downloaded to " + e.UserState.ToString() + ".\r\nDo you want to install it now?",
 				Application.ProductName,
 				MessageBoxButtons.YesNo,
@@ -102,8 +107,9 @@ namespace Calritia.RSS.Controls
 					Process.Start(e.UserState.ToString());
 					Application.Exit();
 				}
-				catch(Exception)
+				catch(Exception exc)
 				{
+					MessageBox.Show("The update could not be started: " + exc.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
 		}

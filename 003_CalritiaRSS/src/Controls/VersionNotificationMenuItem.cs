@@ -292,13 +292,22 @@ namespace Calritia.RSS.Controls
                             _checker[_appName].LatestVersion.ToString());
                 SetImage(Properties.Resources.status_Retrieving);
                 DropDownItems.Clear();
+                _beenClicked = true;
             }
         }
 
         private void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             string exe = e.UserState.ToString();
-            if (_checker[_appName].RequiresRestart)
+            if (e.Error != null || e.Cancelled)
+            {
+                // Nothing to run; Update Now is offered again.
+                SetText("Could not download " + _appName);
+                SetImage(Properties.Resources.exit);
+                _beenClicked = false;
+            }
+            else if (_checker[_appName].RequiresRestart)
             {
                 if (MessageBox.Show(_appName + " has been downloaded.  Do you want to update now?", "Version Update",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
@@ -321,7 +330,8 @@ namespace Calritia.RSS.Controls
 
         private void Parent_DropDownOpening(object sender, EventArgs e)
         {
-            ShowData();
+            if (_checker != null)
+                ShowData();
         }
 
         private void VersionNotificationMenuItem_DropDownOpening(object sender, EventArgs e)
