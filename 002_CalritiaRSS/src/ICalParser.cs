@@ -94,12 +94,11 @@ namespace Calritia.RSS
                         {
                             // The value follows any parameters. For example 20240315T093000 gives
                             // "15/03 09:30", and the date-only 20240315 gives "15/03".
-                            string date = value;
-                            string startTime = date.Substring(6, 2) + "/" + date.Substring(4, 2);
-                            if (date.Length >= 13)
-                                startTime += " " + date.Substring(9, 2) + ":" + date.Substring(11, 2);
+                            string startTime = value.Substring(6, 2) + "/" + value.Substring(4, 2);
+                            if (value.Length >= 13)
+                                startTime += " " + value.Substring(9, 2) + ":" + value.Substring(11, 2);
                             nextArticle.Add("category/Start Time", startTime);
-                            nextArticle.Add("pubDate", date);
+                            nextArticle.Add("pubDate", value);
                         }
                         break;
                     case "DTEND":

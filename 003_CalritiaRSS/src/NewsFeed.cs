@@ -318,8 +318,9 @@ namespace Calritia.RSS
             XmlNode nodeChannel = _doc.DocumentElement.SelectSingleNode("channel");
             // New articles go in ahead of the existing items, after the title and other channel
             // elements.
-            if (nodeChannel.SelectSingleNode("item") != null)
-                nodeChannel.InsertBefore(itemElement, nodeChannel.SelectSingleNode("item"));
+            XmlNode firstItem = nodeChannel.SelectSingleNode("item");
+            if (firstItem != null)
+                nodeChannel.InsertBefore(itemElement, firstItem);
             else
                 nodeChannel.AppendChild(itemElement);
 
