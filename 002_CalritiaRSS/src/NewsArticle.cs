@@ -247,9 +247,7 @@ namespace Calritia.RSS
             }
             set
             {
-                // Setting false still marks the article as read, because the value is not looked
-                // at.
-                NewsFeeds.MarkRead(_parentFeed.Title, this.IdOrTitle);
+                NewsFeeds.MarkRead(_parentFeed.Title, this.IdOrTitle, value);
                 if (IsReadChanged != null)
                     IsReadChanged(this, EventArgs.Empty);
             }

@@ -137,11 +137,12 @@ namespace Calritia.RSS
         {
             if (!ContainsNewsFeed(url))
             {
-                XmlElement feedElement = Document.CreateElement("feed");
+                XmlDocument doc = Document;
+                XmlElement feedElement = doc.CreateElement("feed");
                 feedElement.SetAttribute("url", url.ToString());
                 // Written as "True" or "False" from bool.ToString(), to match the seeded file.
                 feedElement.SetAttribute("deleteable", deletable.ToString());
-                Document.DocumentElement.AppendChild(feedElement);
+                doc.DocumentElement.AppendChild(feedElement);
                 Save();
 
                 // The event fires only when the feed is new, but the cached NewsFeed is returned
@@ -171,9 +172,10 @@ namespace Calritia.RSS
         {
             if (ContainsNewsFeed(url))
             {
+                XmlDocument doc = Document;
                 XmlElement feedElement;
-                feedElement = (XmlElement)Document.DocumentElement.SelectSingleNode("feed[@url=" + XPathLiteral(url) + "]");
-                Document.DocumentElement.RemoveChild(feedElement);
+                feedElement = (XmlElement)doc.DocumentElement.SelectSingleNode("feed[@url=" + XPathLiteral(url) + "]");
+                doc.DocumentElement.RemoveChild(feedElement);
                 Save();
 
                 if (FeedListChanged != null)
@@ -210,26 +212,29 @@ namespace Calritia.RSS
         #endregion
         #region Methods
 
-        internal static void MarkRead(string feedTitle, string articleId)
+        internal static void MarkRead(string feedTitle, string articleId, bool isRead)
         {
+            XmlDocument doc = Document;
             XmlElement feed;
-            feed = (XmlElement)Document.DocumentElement.SelectSingleNode("feed[@title=" + XPathLiteral(feedTitle) + "]");
+            feed = (XmlElement)doc.DocumentElement.SelectSingleNode("feed[@title=" + XPathLiteral(feedTitle) + "]");
             if (feed != null)
             {
                 XmlElement article;
                 article = (XmlElement)feed.SelectSingleNode("article[@uid=" + XPathLiteral(articleId) + "]");
                 // Marking an article again adds no duplicate element, but it still saves and
-                // raises the event.
-                if (article == null)
+                // raises the event. Marking it unread removes its element.
+                if (article == null && isRead)
                 {
-                    article = Document.CreateElement("article");
+                    article = doc.CreateElement("article");
                     article.SetAttribute("uid", articleId);
                     feed.AppendChild(article);
                 }
+                else if (article != null && !isRead)
+                    feed.RemoveChild(article);
 
                 Save();
                 if (IsReadChanged != null)
-                    IsReadChanged(feedTitle, article.GetAttribute("uid"), true);
+                    IsReadChanged(feedTitle, articleId, isRead);
             }
         }
 
@@ -239,7 +244,8 @@ namespace Calritia.RSS
             // batch, and only the first id is reported in the event.
             if (articleIds != null && articleIds.Count > 0)
             {
-                XmlElement feed = (XmlElement)Document.DocumentElement.SelectSingleNode("feed[@title=" + XPathLiteral(feedTitle) + "]");
+                XmlDocument doc = Document;
+                XmlElement feed = (XmlElement)doc.DocumentElement.SelectSingleNode("feed[@title=" + XPathLiteral(feedTitle) + "]");
                 if (feed != null)
                 {
                     foreach (string id in articleIds)
@@ -248,7 +254,7 @@ namespace Calritia.RSS
                         XmlElement article = (XmlElement)feed.SelectSingleNode("article[@uid=" + XPathLiteral(id) + "]");
                         if (article == null)
                         {
-                            article = Document.CreateElement("article");
+                            article = doc.CreateElement("article");
                             article.SetAttribute("uid", id);
                             feed.AppendChild(article);
                         }
@@ -409,7 +415,8 @@ namespace Calritia.RSS
         static void timer_tick(object state)
         {
             // When the file is newer than our last save or load, the cached document is dropped.
-            // Any edits not yet saved would be lost.
+            // An edit already under way keeps to the document it began with, and its changes are
+            // not saved.
             if (_lastChanged < File.GetLastWriteTime(DocumentPath))
             {
                 _doc = null;

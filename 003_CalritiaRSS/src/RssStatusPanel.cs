@@ -23,7 +23,9 @@ namespace Calritia.RSS
 		private const int SPIN_TICK = 50;
 
 		static readonly string[] ICONS = new string[] {
-						"h1.ico","h2.ico","h3.ico","h4.ico"};
+						"h1.ico","h2.ico","h3.ico","h4.ico","h0.ico"};
+		// The spin frames are loaded once and shared, so a tick makes no new icon.
+		static readonly Icon[] SPIN_ICONS = Array.ConvertAll<string, Icon>(ICONS, delegate(string name) { return new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream(name)); });
 
 		public RssStatusPanel()
 		{
@@ -184,13 +186,13 @@ namespace Calritia.RSS
 			}
 			else 
 			{
-				// Flash_Tick leaves cnt anywhere below 16, so ICONS[cnt%8] uses indexes 0–3
+				// Flash_Tick leaves cnt anywhere below 16, so SPIN_ICONS[cnt%8] uses indexes 0–3
 				// only when cnt%8 is below 4. Four frames h1–h4 are followed by four ticks of
 				// h0, so a full turn takes 400 ms at 50 ms a tick.
 				if (cnt % 8 < 4)
-					Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream(ICONS[cnt%8]));
+					Icon = SPIN_ICONS[cnt%8];
 				else 
-					Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("h0.ico"));
+					Icon = SPIN_ICONS[4];
 
 				cnt++;
 				cnt %=8;
