@@ -145,11 +145,11 @@ namespace Calritia.RSS.Controls
             if (!DesignMode)
             {
                 MonthlyAdvert.Retrieved += new EventHandler(MonthlyAdvert_Retrieved);
-                Paint += new PaintEventHandler(FixedAdvertItem_Paint);
+                Paint += new PaintEventHandler(CalritiaAdvertMenuItem_Paint);
             }
         }
 
-        private void FixedAdvertItem_Paint(object sender, PaintEventArgs e)
+        private void CalritiaAdvertMenuItem_Paint(object sender, PaintEventArgs e)
         {
             // The image is copied once, on the first paint after it becomes available, because no
             // image event is subscribed.
@@ -196,7 +196,7 @@ namespace Calritia.RSS.Controls
         private readonly SynchronizationContext _context = SynchronizationContext.Current;
 
         /// <summary>
-        /// Same rules as FixedAdvertItem, but for the restricted advert.
+        /// Same rules as CalritiaAdvertMenuItem, but for the restricted advert.
         /// </summary>
         private void MonthlyAdvert_Retrieved(object sender, EventArgs e)
         {
@@ -233,7 +233,7 @@ namespace Calritia.RSS.Controls
         }
 
         /// <summary>
-        /// Subscribes only at run time; see FixedAdvertItem.EndInit.
+        /// Subscribes only at run time; see CalritiaAdvertMenuItem.EndInit.
         /// </summary>
         public void EndInit()
         {
