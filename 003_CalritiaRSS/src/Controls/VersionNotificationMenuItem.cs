@@ -117,7 +117,7 @@ namespace Calritia.RSS.Controls
             {
                 if (OwnerItem != null)
                 {
-                    ((ToolStripMenuItem)OwnerItem).DropDownOpened += new EventHandler(Parent_DropDownOpening);
+                    ((ToolStripMenuItem)OwnerItem).DropDownOpened += new EventHandler(Parent_DropDownOpened);
                 }
                 if (_autoCheck && _checker != null)
                 {
@@ -328,7 +328,7 @@ namespace Calritia.RSS.Controls
             }
         }
 
-        private void Parent_DropDownOpening(object sender, EventArgs e)
+        private void Parent_DropDownOpened(object sender, EventArgs e)
         {
             if (_checker != null)
                 ShowData();
