@@ -172,7 +172,7 @@ namespace Calritia.RSS.Controls
 
                 if (article.ImageURL != ne.URL)
                 {
-                    ToolStripItem enclosure = item.DropDownItems.Add(System.IO.Path.GetFileName(ne.URL.ToString()), null, new EventHandler(Enclosure_Click));
+                    item.DropDownItems.Add(System.IO.Path.GetFileName(ne.URL.ToString()), null, new EventHandler(Enclosure_Click));
                 }
                 else
                 {
@@ -538,7 +538,7 @@ namespace Calritia.RSS.Controls
             // their old font.
             foreach (ToolStripItem item in _lastMadeArticles)
             {
-                if ((INewsArticle)item.Tag == (INewsArticle)sender)
+                if (item.Tag == sender)
                 {
                     item.Font = new System.Drawing.Font(item.Font, (((INewsArticle)sender).IsRead) ? System.Drawing.FontStyle.Regular : System.Drawing.FontStyle.Bold);
                 }
@@ -554,7 +554,7 @@ namespace Calritia.RSS.Controls
             // are not reached.
             foreach (ToolStripItem item in _lastMadeArticles)
             {
-                if ((INewsArticle)item.Tag == (INewsArticle)sender)
+                if (item.Tag == sender)
                 {
                     SetItemImage(item, ((INewsArticle)sender).Image);
                 }
@@ -562,7 +562,7 @@ namespace Calritia.RSS.Controls
                 {
                     foreach (ToolStripItem i in ((ToolStripMenuItem)item).DropDownItems)
                     {
-                        if ((INewsArticle)i.Tag == (INewsArticle)sender)
+                        if (i.Tag == sender)
                         {
                             SetItemImage(i, ((INewsArticle)sender).Image);
                         }

@@ -305,8 +305,8 @@ namespace Calritia.RSS.Controls
         {
             // Both the remote and the editable feed report through this handler. The cast assumes
             // every sender implements INewsFeed.
-            INewsFeed ws = (INewsFeed)sender;
-            if (ws.WebStatus == WEB_STATUS.Retrieved)
+            INewsFeed feed = (INewsFeed)sender;
+            if (feed.WebStatus == WEB_STATUS.Retrieved)
             {
                 ListArticles();
             }
@@ -329,29 +329,29 @@ namespace Calritia.RSS.Controls
 
             // If both feeds are set, the remote feed wins. The setters and LoadNewsFeedForEditing
             // clear the remote field to select editing mode.
-            System.Collections.Generic.IEnumerator<INewsArticle> a = null;
+            IEnumerator<INewsArticle> articles = null;
 
             if (_newsfeed != null)
             {
-                a = _newsfeed.Articles.GetEnumerator();
+                articles = _newsfeed.Articles.GetEnumerator();
             }
             else if (_editableNewsFeed != null)
             {
-                a = _editableNewsFeed.Articles.GetEnumerator();
+                articles = _editableNewsFeed.Articles.GetEnumerator();
             }
-            if (a != null)
+            if (articles != null)
             {
-                while (a.MoveNext())
+                while (articles.MoveNext())
                 {
-                    INewsArticle ar = a.Current;
-                    string title = ar.Title;
+                    INewsArticle article = articles.Current;
+                    string title = article.Title;
 
                     if (ShowCommentCount)
                     {
                         // "(?)" is a placeholder that the timer later replaces with the real
                         // count.
                         title += " (?)";
-                        LoadComments(ar);
+                        LoadComments(article);
                     }
                     this.Items.Add(title);
                 }

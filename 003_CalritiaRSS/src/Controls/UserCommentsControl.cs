@@ -74,7 +74,7 @@ namespace Calritia.RSS.Controls {
             } else {
                 // Falls back to the editable selection; when neither is selected, Article becomes
                 // null and the panel is emptied.
-                Article = _list.SelectedArticle ?? (INewsArticle) _list.SelectedEditableArticle;
+                Article = _list.SelectedArticle ?? _list.SelectedEditableArticle;
             }
         }
 
