@@ -195,12 +195,12 @@ namespace Calritia.RSS
                 {
                     addElement(item, "comments", article.CommentsURL);
                 }
-                foreach (INewsEnclosure anchor in article.Enclosures)
+                foreach (INewsEnclosure enclosure in article.Enclosures)
                 {
-                    XmlElement a = addElement(item, "enclosure", "");
-                    a.SetAttribute("url", anchor.URL.ToString());
-                    a.SetAttribute("type", anchor.MediaType);
-                    a.SetAttribute("length", anchor.Size.ToString());
+                    XmlElement enclosureElement = addElement(item, "enclosure", "");
+                    enclosureElement.SetAttribute("url", enclosure.URL.ToString());
+                    enclosureElement.SetAttribute("type", enclosure.MediaType);
+                    enclosureElement.SetAttribute("length", enclosure.Size.ToString());
                 }
                 // Unregistered, freshly downloaded feeds stop after writing index 10, which is 11
                 // items, because the check runs after each item is appended.

@@ -117,11 +117,11 @@ namespace Calritia.RSS
         /// </summary>
         public static bool IsArticleRead(string feedTitle, string articleId)
         {
-            XmlElement feed;
+            XmlElement article;
             // Both parts are quoted through XPathLiteral, so titles or ids that contain quotes
             // still form a valid expression.
-            feed = (XmlElement)Document.DocumentElement.SelectSingleNode("feed[@title=" + XPathLiteral(feedTitle) + "]/" + "article[@uid=" + XPathLiteral(articleId) + "]");
-            return feed != null;
+            article = (XmlElement)Document.DocumentElement.SelectSingleNode("feed[@title=" + XPathLiteral(feedTitle) + "]/" + "article[@uid=" + XPathLiteral(articleId) + "]");
+            return article != null;
         }
 
         public static INewsFeed AddFeed(Uri url)

@@ -62,23 +62,23 @@ namespace Calritia.RSS
         {
             foreach (XmlElement member in parentNode.SelectNodes("*"))
             {
-                string s = member.Name;
+                string name = member.Name;
                 // The domain is added to the key so that categories with different domains do not
                 // overwrite each other.
                 if (member.GetAttribute("domain") != "")
-                    s += "/" + member.GetAttribute("domain");
+                    name += "/" + member.GetAttribute("domain");
                 // The first occurrence of a key wins, and later duplicates are ignored. Nested
                 // elements become "parent/child" keys.
-                if (Array.IndexOf(skip, s) < 0 && !answer.ContainsKey(prefix + s))
+                if (Array.IndexOf(skip, name) < 0 && !answer.ContainsKey(prefix + name))
                 {
                     if (member.SelectNodes("*").Count == 0)
                     {
                         // Empty leaf elements are left out, so the getters return "" through their
                         // missing-key branch.
                         if (member.InnerText != "")
-                            answer.Add(prefix + s, member.InnerText);
+                            answer.Add(prefix + name, member.InnerText);
                     }
-                    else RecurseParse(answer, member, prefix + s + "/", skip);
+                    else RecurseParse(answer, member, prefix + name + "/", skip);
                 }
             }
         }

@@ -79,13 +79,13 @@ namespace Calritia.RSS
         {
             // The file name is the MD5 hex of the URL, so each feed URL gets its own cache file.
             MD5 md5 = MD5.Create();
-            string s = RegistrationChecker.BytesToHex(
+            string id = RegistrationChecker.BytesToHex(
                 md5.ComputeHash(
                 Encoding.ASCII.GetBytes(
                 txt.URL.ToString())));
             string root = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string dirpath = Path.Combine(root, "Calritia");
-            string filepath = Path.Combine(dirpath, s + ".version");
+            string filepath = Path.Combine(dirpath, id + ".version");
             // The first check can end before anything else has made the Calritia directory.
             Directory.CreateDirectory(dirpath);
             File.WriteAllText(filepath, txt.Text);
